@@ -1,0 +1,10 @@
+namespace Microsoft.MSIT.RatingsCore.WebParts
+{
+    public interface IWebPartConnection
+    {
+        string WebPartId
+        {
+            get;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Microsoft.MSIT.RatingsCore.WebService
+{
+    public interface IEntity
+    {
+        string Process();
+    }
+}
