@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Security.Permissions;
+using System.Web;
 using System.Web.UI;
 
 namespace Microsoft.MSIT.RatingsCore

@@ -9,7 +9,7 @@ namespace Microsoft.MSIT.Ratings
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Security.Principal;
-    using Microsoft.MSIT.Ratings.Utility;
+    using static Microsoft.MSIT.Ratings.Utility;
     using Microsoft.Office.Server.Diagnostics;
 
     /// <summary>

@@ -18,6 +18,16 @@ namespace Microsoft.MSIT.Ratings
         /// </summary>
         private int _ratingErrorNumber;
 
+        /// <summary>
+        /// Error numbers of the property providers: the user's account is not one the store may
+        /// rate with, or the store that maps users to their LOB system id is not set up.
+        /// </summary>
+        public enum ErrorType
+        {
+            ReservedKeyInUse = 1070,
+            LobSystemIdNotFound = 1080
+        }
+
         public int RatingErrorNumber
         {
             get { return _ratingErrorNumber; }

@@ -9,7 +9,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint;
-using Microsoft.MSIT.Ratings.WebParts;
 
 namespace Microsoft.MSIT.RatingsCore.WebParts
 {

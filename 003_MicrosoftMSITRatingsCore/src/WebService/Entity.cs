@@ -5,13 +5,12 @@ namespace Microsoft.MSIT.RatingsCore.WebService
     using System.Globalization;
     using Microsoft.MSIT.Ratings;
     using Microsoft.MSIT.Ratings.Business;
-    using Microsoft.MSIT.Ratings.Configuration.Authentication;
 
     /// <summary>
     /// Base file class is used to exame the request and provide the intial dispatch 
     /// into secondard processing methods.
     /// </summary>
-    public abstract class Entity : IEntity
+    public abstract partial class Entity : IEntity
     {
         protected string _verb;
         protected string _extension;

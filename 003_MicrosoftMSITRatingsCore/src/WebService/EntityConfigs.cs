@@ -8,7 +8,6 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.MSIT.Ratings;
 using Microsoft.MSIT.Ratings.Business;
 using Microsoft.MSIT.Ratings.Configuration;
-using Microsoft.MSIT.Ratings.Configuration.Authentication;
 
 namespace Microsoft.MSIT.RatingsCore.WebService
 {

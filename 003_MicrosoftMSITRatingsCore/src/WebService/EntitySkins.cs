@@ -1,8 +1,6 @@
 using System.Web;
 using System.Web.UI;
 using Microsoft.MSIT.Ratings.Business;
-using Microsoft.MSIT.Ratings.Resources;
-using Microsoft.MSIT.Ratings.Configuration.Authentication;
 
 namespace Microsoft.MSIT.RatingsCore.WebService
 {

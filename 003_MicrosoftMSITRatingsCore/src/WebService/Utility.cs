@@ -1,6 +1,5 @@
 using Microsoft.MSIT.Ratings.Business;
 using Microsoft.MSIT.Ratings.Configuration;
-using Microsoft.MSIT.Ratings.Data;
 using Microsoft.SharePoint;
 using System.Collections.Generic;
 using System.Globalization;

@@ -12,11 +12,11 @@ using System.Text;
 using System.Xml;
 using Microsoft.MSIT.Ratings.Store;
 using System.Data;
-using Microsoft.MSIT.Ratings.Utility;
 using Microsoft.Security.Application;
 
 namespace Microsoft.MSIT.Ratings.Business
 {
+    using static Microsoft.MSIT.Ratings.Utility;
     /// <summary>
     /// Item within a given instance of the rating store.
     /// </summary>

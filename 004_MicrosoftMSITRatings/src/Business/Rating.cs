@@ -12,11 +12,11 @@ using System.Text;
 using System.Xml;
 using System.Data;
 using Microsoft.MSIT.Ratings.Store;
-using Microsoft.MSIT.Ratings.Utility;
 using Microsoft.Security.Application;
 
 namespace Microsoft.MSIT.Ratings.Business
 {
+    using static Microsoft.MSIT.Ratings.Utility;
     /// <summary>
     /// An individual item displayed in the RatingCollection.
     /// </summary>
@@ -393,7 +393,7 @@ namespace Microsoft.MSIT.Ratings.Business
                 {
                     // Any other SQL error is written to the event log with its stack trace, then
                     // rethrown with throw; so the original stack is kept.
-                    Utility.Utility.Log(System.Diagnostics.EventLogEntryType.Error,
+                    Utility.Log(System.Diagnostics.EventLogEntryType.Error,
                         sqlExc.Message + "  " + sqlExc.StackTrace);
                     throw;
                 }

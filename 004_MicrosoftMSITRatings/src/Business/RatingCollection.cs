@@ -7,6 +7,7 @@
  * next read queries again. Ratings built by an instance are subscribed to rating_OnUpdateEvent,
  * which re-raises their updates through the collection's own OnUpdate event.
  */
+using Microsoft.MSIT.Ratings.Store;
 namespace Microsoft.MSIT.Ratings.Business
 {
     using System;
@@ -15,8 +16,7 @@ namespace Microsoft.MSIT.Ratings.Business
     using System.Data;
     using System.Globalization;
     using System.Text;
-    using Microsoft.MSIT.Ratings.Store;
-    using Microsoft.MSIT.Ratings.Utility;
+    using static Microsoft.MSIT.Ratings.Utility;
 
     /// <summary>
     /// A collection of <see cref="Rating"/> objects for an item.

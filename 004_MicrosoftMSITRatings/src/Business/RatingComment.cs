@@ -7,6 +7,7 @@
  * comes from the constructor arguments or, for a new comment, is looked up by user id when it is
  * first added.
  */
+using Microsoft.MSIT.Ratings.Store;
 namespace Microsoft.MSIT.Ratings.Business
 {
     using System;
@@ -15,8 +16,7 @@ namespace Microsoft.MSIT.Ratings.Business
     using System.Text;
     using System.Web;
     using System.Xml;
-    using Microsoft.MSIT.Ratings.Store;
-    using Microsoft.MSIT.Ratings.Utility;
+    using static Microsoft.MSIT.Ratings.Utility;
     using Microsoft.Security.Application;
 
     /// <summary>

@@ -7,6 +7,7 @@
  * the cache and subscribes to the comment's updates, which ratingComment_OnUpdateEvent passes on
  * through the collection's own OnUpdate.
  */
+using Microsoft.MSIT.Ratings.Store;
 namespace Microsoft.MSIT.Ratings.Business
 {
     using System;
@@ -15,8 +16,7 @@ namespace Microsoft.MSIT.Ratings.Business
     using System.Data;
     using System.Globalization;
     using System.Text;
-    using Microsoft.MSIT.Ratings.Store;
-    using Microsoft.MSIT.Ratings.Utility;
+    using static Microsoft.MSIT.Ratings.Utility;
 
     /// <summary>
     /// A class to represent a collection of <see cref="RatingComment"/> objects for a rating

@@ -13,10 +13,10 @@ using System.Text;
 using System.Xml;
 using System.Data;
 using Microsoft.MSIT.Ratings.Store;
-using Microsoft.MSIT.Ratings.Utility;
 
 namespace Microsoft.MSIT.Ratings.Business
 {
+    using static Microsoft.MSIT.Ratings.Utility;
     /// <summary>
     /// Represents a content source in the rating store.  An instance can be 
     /// used to retrieve RatedItems in the current content source.  In addition

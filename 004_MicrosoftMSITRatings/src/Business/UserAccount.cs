@@ -10,11 +10,11 @@ using System.Text;
 using System.Xml;
 using Microsoft.MSIT.Ratings.Store;
 using System.Data;
-using Microsoft.MSIT.Ratings.Utility;
 using Microsoft.Security.Application;
 
 namespace Microsoft.MSIT.Ratings.Business
 {
+    using static Microsoft.MSIT.Ratings.Utility;
     /// <summary>
     /// Information about a user in the rating store.  This object is read only
     /// </summary>

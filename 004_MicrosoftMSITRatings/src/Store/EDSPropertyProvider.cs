@@ -13,7 +13,7 @@ namespace Microsoft.MSIT.Ratings.Store
     using System.Diagnostics;
     using System.Globalization;
     using System.Security.Principal;
-    using Microsoft.MSIT.Ratings.Utility;
+    using static Microsoft.MSIT.Ratings.Utility;
 
     /// <summary>
     /// A user decorator that reads user properties from the EDS database.
