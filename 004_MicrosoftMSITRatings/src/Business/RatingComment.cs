@@ -288,7 +288,7 @@ namespace Microsoft.MSIT.Ratings.Business
 
             // The comment is stored against the owner's numeric account id, not against the user
             // id string.
-            _ratingId = _service.AddRatingComment(_ratingId, _comment, _commentOwner.AccountId);
+            _commentId = _service.AddRatingComment(_ratingId, _comment, _commentOwner.AccountId);
 
             // OnUpdate is raised only after the store call returns, so subscribers do not hear of
             // a failed add.

@@ -229,7 +229,7 @@ namespace Microsoft.MSIT.Ratings.Store
             dataTable.Columns.Add("TotalCommentCount", System.Type.GetType("System.Int32"));
             dataTable.Columns.Add("AccountId", System.Type.GetType("System.Int32"));
             dataTable.Columns.Add("LobUserId", System.Type.GetType("System.String"));
-            dataTable.Columns.Add("DiplayName", System.Type.GetType("System.String"));
+            dataTable.Columns.Add("DisplayName", System.Type.GetType("System.String"));
             dataTable.Columns.Add("JobRole", System.Type.GetType("System.String"));
             return dataTable;
         }

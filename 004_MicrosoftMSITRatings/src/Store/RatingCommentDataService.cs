@@ -109,7 +109,7 @@ namespace Microsoft.MSIT.Ratings.Store
             DataTable dataTable = new DataTable("Data");
             dataTable.Locale = CultureInfo.InvariantCulture;
             dataTable.Columns.Add("CommentId", System.Type.GetType("System.Int32"));
-            dataTable.Columns.Add("RatingId", System.Type.GetType("System.String"));
+            dataTable.Columns.Add("RatingId", System.Type.GetType("System.Int32"));
             dataTable.Columns.Add("Comment", System.Type.GetType("System.String"));
             dataTable.Columns.Add("Created", System.Type.GetType("System.DateTime"));
             dataTable.Columns.Add("AccountId", System.Type.GetType("System.Int32"));
