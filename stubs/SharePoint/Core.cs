@@ -137,7 +137,7 @@ namespace Microsoft.SharePoint
             SiteGroups = new SPGroupCollection();
         }
 
-        public Guid ID { get; private set; }
+        public Guid ID { get; internal set; }
         public SPSite Site { get; private set; }
         public string Title { get; set; }
         public string ServerRelativeUrl { get; private set; }
@@ -238,7 +238,7 @@ namespace Microsoft.SharePoint
         }
 
         internal int NextId;
-        public Guid ID { get; private set; }
+        public Guid ID { get; internal set; }
         public string Title { get; set; }
         public SPWeb ParentWeb { get; private set; }
         public SPFieldCollection Fields { get; private set; }

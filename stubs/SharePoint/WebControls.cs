@@ -42,10 +42,33 @@ namespace Microsoft.SharePoint.WebControls
 
         public SPField Field { get { return List.Fields[FieldName]; } }
 
+        /// <summary>As the host's form does, the control starts from the item's value of its field.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            if (!Page.IsPostBack) Value = ListItem[FieldName];
+            base.OnLoad(e);
+        }
+
         public virtual object Value
         {
             get { return ListItem[FieldName]; }
             set { ListItem[FieldName] = value; }
+        }
+    }
+
+    /// <summary>The host's form body: one rendering control for each field of the context's list item.</summary>
+    public class ListFieldIterator : CompositeControl
+    {
+        protected override void CreateChildControls()
+        {
+            foreach (SPField field in SPContext.Current.List.Fields)
+            {
+                BaseFieldControl control = field.FieldRenderingControl;
+                control.FieldName = field.InternalName;
+                Controls.Add(new LiteralControl("<div class=\"field\" title=\"" + HttpUtility.HtmlAttributeEncode(field.Title) + "\">"));
+                Controls.Add(control);
+                Controls.Add(new LiteralControl("</div>"));
+            }
         }
     }
 

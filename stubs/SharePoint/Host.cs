@@ -1,0 +1,109 @@
+// Stand-in for the SharePoint host's start (not SharePoint itself): an HTTP module of the stand-in
+// site. When the site is created on the first request it builds the site's content from
+// App_Data/site.xml (fixed ids, lists, fields, items, files), activates the features named there with their
+// properties, as SharePoint does when a feature is activated on a site collection, and then stores
+// the settings named there (what an administrator would set in the configuration lists afterwards).
+// A setting's value "appSettings:key" is read from web.config's appSettings.
+// It also stands in for the host's Windows sign-in: the user is the name sent with HTTP Basic
+// authentication (no password is checked), or else appSettings' DefaultUser.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using System.Xml;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public class SPHostModule : IHttpModule
+    {
+        private static bool _started;
+
+        public void Init(HttpApplication application)
+        {
+            application.AuthenticateRequest += SignIn;
+            lock (typeof(SPHostModule))
+            {
+                if (_started) return;
+                _started = true;
+                SPFarm.Local.SiteCreated += CreateSite;
+            }
+        }
+
+        private static void SignIn(object sender, EventArgs e)
+        {
+            HttpContext context = ((HttpApplication)sender).Context;
+            string header = context.Request.Headers["Authorization"];
+            string name = ConfigurationManager.AppSettings["DefaultUser"];
+            if (header != null && header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+                name = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(':')[0];
+            context.User = new GenericPrincipal(new GenericIdentity(name, "Basic"), new string[0]);
+        }
+
+        private static void CreateSite(SPSite site)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(HostingEnvironment.MapPath("~/App_Data/site.xml"));
+            if (doc.DocumentElement.HasAttribute("WebId")) site.RootWeb.ID = new Guid(doc.DocumentElement.GetAttribute("WebId"));
+            foreach (XmlElement list in doc.SelectNodes("/Site/List"))
+                AddList(site.RootWeb, list);
+
+            foreach (XmlElement feature in doc.SelectNodes("/Site/Feature"))
+            {
+                SPFeaturePropertyCollection properties = new SPFeaturePropertyCollection();
+                foreach (XmlElement property in feature.SelectNodes("Property"))
+                    properties.Add(new SPFeatureProperty(property.GetAttribute("Key"), Value(property)));
+                SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(feature.GetAttribute("ReceiverClass"), true), true);
+                receiver.FeatureActivated(new SPFeatureReceiverProperties(new SPFeature(site, properties)));
+            }
+
+            foreach (XmlElement setting in doc.SelectNodes("/Site/Setting"))
+            {
+                SPList list = site.RootWeb.Lists[setting.GetAttribute("List")];
+                foreach (SPListItem item in list.Items)
+                    if ((string)item["Title"] == setting.GetAttribute("Name") && (string)item["Key"] == setting.GetAttribute("Key"))
+                        item.Delete();
+                SPListItem added = list.Items.Add();
+                added["Title"] = setting.GetAttribute("Name");
+                added["Key"] = setting.GetAttribute("Key");
+                added["Value"] = Value(setting);
+                added.Update();
+            }
+        }
+
+        private static void AddList(SPWeb web, XmlElement element)
+        {
+            SPListTemplateType template = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), element.GetAttribute("Template"));
+            SPList list = web.Lists[web.Lists.Add(element.GetAttribute("Title"), "", template)];
+            if (element.HasAttribute("ID")) list.ID = new Guid(element.GetAttribute("ID"));
+            foreach (XmlElement field in element.SelectNodes("Field"))
+            {
+                Type type = Type.GetType(field.GetAttribute("Class"), true);
+                list.Fields.Add((SPField)Activator.CreateInstance(type, list.Fields, field.GetAttribute("Type"), field.GetAttribute("Name")));
+                list.DefaultView.ViewFields.Add(list.Fields[field.GetAttribute("Name")]);
+            }
+            foreach (XmlElement row in element.SelectNodes("Item"))
+            {
+                SPListItem item;
+                if (row.HasAttribute("File"))
+                    item = SPFile.AddTo((SPDocumentLibrary)list, row.GetAttribute("File"), File.ReadAllBytes(HostingEnvironment.MapPath("~/App_Data/" + row.GetAttribute("File")))).Item;
+                else
+                    item = list.Items.Add();
+                foreach (XmlAttribute value in row.Attributes)
+                    if (value.Name != "File") item[value.Name] = value.Value;
+                item.Update();
+            }
+        }
+
+        private static string Value(XmlElement element)
+        {
+            string value = element.GetAttribute("Value");
+            return value.StartsWith("appSettings:") ? ConfigurationManager.AppSettings[value.Substring(12)] : value;
+        }
+
+        public void Dispose() { }
+    }
+}
