@@ -1,6 +1,6 @@
 <%@ Page Language="C#" %>
-<%-- The stand-in host's web part page: the project's web parts in a zone, the fields of the item named by
-     ?List=&ID= through the host's field iterator, and with ?edit=<web part id> the tool pane of that part. --%>
+<%-- The stand-in host's web part page: the project's web parts (Mono has no web part zones), the fields of the item named by
+     ?List=&ID= (the results part reads the item named by ?csId=&itemId=) through the host's field iterator, and with ?edit=<web part id> the tool pane of that part. --%>
 <script runat="server">
     protected override void OnInit(EventArgs e)
     {
@@ -14,15 +14,14 @@
 </script>
 <html><head><title>Ratings</title></head>
 <body><form runat="server">
-  <asp:WebPartManager ID="manager" runat="server" />
-  <asp:WebPartZone ID="zone" runat="server">
-    <ZoneTemplate>
-      <Ratings:ContentRatingResults ID="results" runat="server" Title="Ratings results" />
+  <asp:Panel ID="zone" runat="server">
+      <Ratings:ContentRatingResults ID="results" runat="server" Title="Ratings results"
+          XmlWebServiceAddress="/_layouts/Service.Ratings/rateditems/{csId}/{itemId}"
+          XsltForXml="&lt;xsl:stylesheet version=&quot;1.0&quot; xmlns:xsl=&quot;http://www.w3.org/1999/XSL/Transform&quot;&gt;&lt;xsl:template match=&quot;/&quot;&gt;&lt;xsl:value-of select=&quot;//averageRating&quot;/&gt;&lt;/xsl:template&gt;&lt;/xsl:stylesheet&gt;" />
       <Ratings:ContentRatingReviewCombined ID="review" runat="server" Title="Rating and review" RateCurrentPage="true" />
       <Ratings:RoleBrokerWebPart ID="roles" runat="server" Title="Role broker" />
       <ObviDor:CBQQueryOverride ID="query" runat="server" Title="Content query" />
-    </ZoneTemplate>
-  </asp:WebPartZone>
+  </asp:Panel>
   <asp:PlaceHolder ID="fields" runat="server" />
   <asp:PlaceHolder ID="toolPane" runat="server" />
 </form></body></html>

@@ -89,9 +89,9 @@ END $$;
 
 -- p_itemids is <ROOT><item id="..." />...</ROOT>.
 CREATE OR REPLACE FUNCTION rateditems_get(p_namespace text, p_itemids text)
-RETURNS TABLE ("Namespace" varchar, "ItemId" varchar, "AverageRating" float8,
-    "TotalRatings" int, "Terms" text, "Created" timestamp) LANGUAGE sql AS $$
-    SELECT v."Namespace", v."ItemId", v."AverageRating", v."TotalRatings", v."Terms", v."Created"
+RETURNS TABLE ("Namespace" varchar, "ItemId" varchar, "Title" varchar, "Url" varchar,
+    "AverageRating" float8, "TotalRatings" int, "Terms" text, "Created" timestamp) LANGUAGE sql AS $$
+    SELECT v."Namespace", v."ItemId", v."Title", v."Url", v."AverageRating", v."TotalRatings", v."Terms", v."Created"
     FROM rateditemview v
     WHERE v."Namespace" = p_namespace AND v."ItemId" IN
         (SELECT unnest(xpath('/ROOT/item/@id', p_itemids::xml))::text) $$;

@@ -167,7 +167,7 @@ namespace Microsoft.SharePoint
             return new SPFolder(this, url);
         }
 
-        /// <summary>The item whose display form or file the url names (…/DispForm.aspx?ID=n or the file's url).</summary>
+        /// <summary>The item whose display form or file the url names (…/DispForm.aspx?ID=n or the file's url), or null.</summary>
         public SPListItem GetListItem(string url)
         {
             Uri uri = new Uri(new Uri(Site.Url), url);
@@ -177,7 +177,7 @@ namespace Microsoft.SharePoint
                     if ((id != null && uri.AbsolutePath.StartsWith(list.RootFolderUrl + "/", StringComparison.OrdinalIgnoreCase) && item.ID.ToString() == id)
                         || String.Equals(item.Url, uri.AbsolutePath.TrimStart('/'), StringComparison.OrdinalIgnoreCase))
                         return item;
-            throw new FileNotFoundException(url);
+            return null;
         }
 
         public WebPartPages.SPLimitedWebPartManager GetLimitedWebPartManager(string pageUrl, System.Web.UI.WebControls.WebParts.PersonalizationScope scope)
@@ -361,6 +361,7 @@ namespace Microsoft.SharePoint
             get
             {
                 object value;
+                if (String.Equals(fieldName, "ID", StringComparison.OrdinalIgnoreCase)) return ID;
                 if (_values.TryGetValue(fieldName, out value)) return value;
                 SPField field = ParentList.Fields.Find(fieldName);
                 if (field != null && field.InternalName != fieldName && _values.TryGetValue(field.InternalName, out value)) return value;

@@ -66,11 +66,12 @@ namespace Microsoft.Office.Server.UserProfiles
 
 namespace Microsoft.Office.Server.Diagnostics
 {
+    /// <summary>The host's trace log (ULS): here the standard error of the site's process.</summary>
     public static class PortalLog
     {
         public static void LogString(string format, params object[] args)
         {
-            Trace.WriteLine(String.Format(format, args));
+            Console.Error.WriteLine(String.Format(format, args));
         }
     }
 }

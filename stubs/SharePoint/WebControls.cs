@@ -94,6 +94,14 @@ namespace Microsoft.SharePoint.WebPartPages
     /// <summary>A web part of a web part page, with the tool parts that edit it.</summary>
     public class WebPart : AspWebParts.WebPart
     {
+        /// <summary>Mono's WebPart leaves these unimplemented; the host renders parts left to right with no scroll bars.</summary>
+        public override ContentDirection Direction { get { return ContentDirection.NotSet; } set { } }
+        public override HorizontalAlign HorizontalAlign { get { return HorizontalAlign.NotSet; } set { } }
+        public override ScrollBars ScrollBars { get { return ScrollBars.None; } set { } }
+
+        /// <summary>The page's web part manager (Mono has none): here the page, which finds the parts placed on it.</summary>
+        public new Control WebPartManager { get { return Page; } }
+
         /// <summary>The host's own tool parts: the common properties and the custom properties.</summary>
         public virtual ToolPart[] GetToolParts()
         {
@@ -178,15 +186,23 @@ namespace Microsoft.SharePoint.WebPartPages
         }
     }
 
-    /// <summary>The web parts of a page: those of the running page's web part manager when it is that page.</summary>
+    /// <summary>The web parts of a page: those placed on the running page when it is that page (Mono has no WebPartManager).</summary>
     public class SPLimitedWebPartManager : IDisposable
     {
         internal SPLimitedWebPartManager(string pageUrl)
         {
-            Page page = HttpContext.Current == null ? null : HttpContext.Current.Handler as Page;
-            AspWebParts.WebPartManager manager = page == null ? null : AspWebParts.WebPartManager.GetCurrentWebPartManager(page);
             WebParts = new List<AspWebParts.WebPart>();
-            if (manager != null) WebParts.AddRange(manager.WebParts.Cast<AspWebParts.WebPart>());
+            Page page = HttpContext.Current == null ? null : HttpContext.Current.Handler as Page;
+            if (page != null) Collect(page);
+        }
+
+        private void Collect(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                if (control is AspWebParts.WebPart) WebParts.Add((AspWebParts.WebPart)control);
+                else Collect(control);
+            }
         }
 
         public List<AspWebParts.WebPart> WebParts { get; private set; }

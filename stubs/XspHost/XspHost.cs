@@ -56,7 +56,7 @@ public class ListenerWorkerRequest : HttpWorkerRequest
         _body = body.ToArray();
     }
 
-    public override string GetUriPath() { return _context.Request.Url.AbsolutePath; }
+    public override string GetUriPath() { return Uri.UnescapeDataString(_context.Request.Url.AbsolutePath); }
     public override string GetQueryString() { string q = _context.Request.Url.Query; return q.Length > 0 ? q.Substring(1) : ""; }
     public override string GetRawUrl() { return _context.Request.RawUrl; }
     public override string GetHttpVerbName() { return _context.Request.HttpMethod; }

@@ -197,6 +197,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             {
                 RatingComment rtgCmt = rtg.RatingComments.Add(lobUserId);
                 rtgCmt.Xml = _xml;
+                rtgCmt.Update();
                 return rtgCmt.Xml;
             }
         }
