@@ -47,6 +47,7 @@ public class ListenerWorkerRequest : HttpWorkerRequest
     private readonly HttpListenerContext _context;
     private readonly byte[] _body;
     private readonly List<byte[]> _output = new List<byte[]>();
+    private bool _ended;
 
     public ListenerWorkerRequest(HttpListenerContext context)
     {
@@ -131,6 +132,9 @@ public class ListenerWorkerRequest : HttpWorkerRequest
     public override void FlushResponse(bool finalFlush) { }
     public override void EndOfRequest()
     {
+        // ASP.NET may end a request twice (after Response.End or a redirect); the answer goes once.
+        if (_ended) return;
+        _ended = true;
         long length = 0;
         foreach (byte[] part in _output) length += part.Length;
         _context.Response.ContentLength64 = length;

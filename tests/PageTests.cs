@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Ratings.Tests
+{
+    /// <summary>The pages of 003, 005 and 006 and the web part page, as the stand-in host serves them.</summary>
+    public class PageTests
+    {
+        private static readonly string ItemPage = "/default.aspx?List=" + Uri.EscapeDataString("{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0002}")
+            + "&ID=1&csId=" + Uri.EscapeDataString(Site.ContentSource) + "&itemId=1";
+
+        [Fact]
+        public void DownloadRegistersAndCounts()
+        {
+            string download = "/_layouts/Download.aspx?csId=" + Uri.EscapeDataString(Site.ContentSource) + "&itemId=1";
+            Site.Answer first = Site.Get("alice", download);
+            Assert.Equal(302, first.Status);
+            Assert.Equal("/Lists/PKSPodcasts/episode1.txt", first.Location);
+            Site.Get("alice", download);
+            Site.Get("bob", download + "&TransferMode=stream");
+
+            string page = Site.Get("alice", ItemPage).Body;
+            Assert.Contains("<strong>Total Downloads:</strong> 3", page);
+            Assert.Contains("<strong>Unique Downloads:</strong> 2", page);
+
+            Site.Answer unknown = Site.Get("alice", "/_layouts/Download.aspx?csId=" + Uri.EscapeDataString(Site.ContentSource) + "&itemId=99");
+            Assert.Equal(500, unknown.Status);
+            Assert.Contains("The Item Id provided", unknown.Body);
+            Assert.Contains("The List Id provided", Site.Get("alice", "/_layouts/Download.aspx?csId=" + Uri.EscapeDataString("{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0001}@{00000000-0000-0000-0000-000000000001}") + "&itemId=1").Body);
+        }
+
+        [Fact]
+        public void WebPartPageRendersPartsAndFields()
+        {
+            Site.AddItem("carol", 1);
+            Site.Rate("carol", 1, 5, "Loved it");
+            string page = Site.Get("alice", ItemPage).Body;
+            // Review part: the item of ?List=&ID= with the Rating field that the rating wrote back to the list.
+            Assert.Contains("LoadContentRatingReview('','Combined','review','','','" + Site.ContentSource + "','1','5.00','1');", page);
+            // Results part: the service's answer for ?csId=&itemId=, encoded for the script.
+            Assert.Contains("_xmlXsltTransform['results'].xmlHiddenField = \"%3CRatedItem%3E", page);
+            // Content query part and the field controls of the item.
+            Assert.Contains("<td>Episode 1</td>", page);
+            Assert.Contains("renderListRatingControl('{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0002}','5.00,1','1',\"Episode%201\"", page);
+        }
+
+        [Fact]
+        public void ToolPartsOfEachWebPart()
+        {
+            Assert.Contains("<h3>CBQ Override Properties</h3>", Site.Get("alice", "/default.aspx?edit=query").Body);
+            Assert.Contains("<h3>CBQ Override Web Part Properties</h3>", Site.Get("alice", "/default.aspx?edit=query").Body);
+            Assert.Contains("<h3>Custom Settings</h3>", Site.Get("alice", "/default.aspx?edit=review").Body);
+            Assert.Contains("<h3>Custom Settings</h3>", Site.Get("alice", "/default.aspx?edit=roles").Body);
+        }
+
+        [Fact]
+        public void ModifyRatingsSearchesAndProcessRatingSavesTheComment()
+        {
+            Site.AddItem("alice", 6);
+            string ratingId = Site.Value(Site.Rate("alice", 6, 4, "Searchable podcast words").Body, "ratingid");
+
+            Site.Answer empty = Site.Get("alice", "/_layouts/ModifyRatings.aspx");
+            Site.Answer found = Site.Send("alice", "POST", "/_layouts/ModifyRatings.aspx", new Dictionary<string, string>
+            {
+                { "__VIEWSTATE", Field(empty.Body, "__VIEWSTATE") }, { "hdnSearch", "1" },
+                { "txtCommentData", "podcast" }, { "txtUserData", "" },
+            });
+            Assert.Contains("ProcessRating.aspx?RatingId=" + ratingId, found.Body);
+            Assert.Contains("Searchable podcast words", found.Body);
+
+            string process = "/_layouts/ProcessRating.aspx?RatingId=" + ratingId;
+            Site.Answer shown = Site.Get("alice", process);
+            Assert.Contains("Alice Reader", shown.Body);
+            Site.Answer saved = Site.Send("alice", "POST", process, new Dictionary<string, string>
+            {
+                { "__VIEWSTATE", Field(shown.Body, "__VIEWSTATE") }, { "txtRatingCommentValue", "Edited by the moderator" }, { "btnSubmit", "Save" },
+            });
+            Assert.Contains("ClosePopUp('true');", saved.Body);
+            Assert.Equal("Edited by the moderator", Site.Value(Site.Get("alice", Site.Items + "6/user").Body, "comment"));
+
+            Assert.Contains("There is no Rating data available for Ratingid -1", Site.Get("alice", "/_layouts/ProcessRating.aspx").Body);
+        }
+
+        [Fact]
+        public void RatingsConfigPageAnswers()
+        {
+            Site.Answer page = Site.Get("alice", "/_layouts/RatingsConfig.aspx");
+            Assert.Equal(200, page.Status);
+            Assert.Contains("Ratings configuration of /", page.Body);
+        }
+
+        private static string Field(string html, string name)
+        {
+            return Regex.Match(html, "name=\"" + name + "\" id=\"" + name + "\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+    }
+}
