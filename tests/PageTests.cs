@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -18,6 +19,8 @@ namespace Ratings.Tests
             Site.Answer first = Site.Get("alice", download);
             Assert.Equal(302, first.Status);
             Assert.Equal("/Lists/PKSPodcasts/episode1.txt", first.Location);
+            Assert.Equal("Episode 1 of the podcast.\n", Site.Get("alice", first.Location).Body);
+            Assert.Contains("Episode 2", Site.Get("alice", Site.Get("alice", download.Replace("itemId=1", "itemId=2")).Location).Body);
             Site.Get("alice", download);
             Site.Get("bob", download + "&TransferMode=stream");
 
@@ -44,6 +47,13 @@ namespace Ratings.Tests
             // Content query part and the field controls of the item.
             Assert.Contains("<td>Episode 1</td>", page);
             Assert.Contains("renderListRatingControl('{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0002}','5.00,1','1',\"Episode%201\"", page);
+        }
+
+        [Fact]
+        public void ContentQueryFiltersAndSortsTogether()
+        {
+            string page = Site.Get("alice", "/default.aspx?SF1=Title&SO1=false&FO1=BeginsWith&FF1=Title&FT1=Text&FV1=Episode").Body;
+            Assert.Equal(new[] { "6", "5", "4", "3", "2", "1" }, Regex.Matches(page, "<td>Episode (\\d)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
         }
 
         [Fact]

@@ -4,6 +4,8 @@
 // properties, as SharePoint does when a feature is activated on a site collection, and then stores
 // the settings named there (what an administrator would set in the configuration lists afterwards).
 // A setting's value "appSettings:key" is read from web.config's appSettings.
+// It serves a document library's files at their server-relative URL and a list's display form
+// (DispForm.aspx?ID=n, handed on to the web part page with List= and ID=).
 // It also stands in for the host's Windows sign-in: the user is the name sent with HTTP Basic
 // authentication (no password is checked), or else appSettings' DefaultUser.
 using System;
@@ -25,6 +27,7 @@ namespace Microsoft.SharePoint
         public void Init(HttpApplication application)
         {
             application.AuthenticateRequest += SignIn;
+            application.PostAuthenticateRequest += ServeListContent;
             lock (typeof(SPHostModule))
             {
                 if (_started) return;
@@ -41,6 +44,22 @@ namespace Microsoft.SharePoint
             if (header != null && header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
                 name = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(':')[0];
             context.User = new GenericPrincipal(new GenericIdentity(name, "Basic"), new string[0]);
+        }
+
+        private static void ServeListContent(object sender, EventArgs e)
+        {
+            HttpContext context = ((HttpApplication)sender).Context;
+            if (context.Request.HttpMethod != "GET" || context.Request.Path.IndexOf("/Lists/", StringComparison.OrdinalIgnoreCase) < 0) return;
+            SPListItem item = SPSite.ForUrl(context.Request.Url).WebForPath(context.Request.Path).GetListItem(context.Request.RawUrl);
+            if (item == null) return;
+            if (item.File != null && String.Equals(item.File.ServerRelativeUrl, context.Request.Path, StringComparison.OrdinalIgnoreCase))
+            {
+                context.Response.ContentType = MimeMapping.GetMimeMapping(item.File.Name);
+                context.Response.BinaryWrite(item.File.OpenBinary());
+                context.ApplicationInstance.CompleteRequest();
+            }
+            else
+                context.RewritePath("~/default.aspx", "", "List=" + item.ParentList.ID.ToString("B") + "&ID=" + item.ID);
         }
 
         private static void CreateSite(SPSite site)
