@@ -320,7 +320,7 @@ namespace Microsoft.ObviDor
                 filterQueryStatement = _getQueryStringFilteringData();
                 if (filterQueryStatement.Length > 0)
                 {
-                    returnValue = String.Format("<Where>{0}</Where>", filterQueryStatement);
+                    returnValue = String.Format("{0}<Where>{1}</Where>", queryString, filterQueryStatement);
                 }
             }
 
