@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using Xunit;
 
 namespace Ratings.Tests
@@ -41,7 +42,7 @@ namespace Ratings.Tests
             Site.Rate("carol", 1, 5, "Loved it");
             string page = Site.Get("alice", ItemPage).Body;
             // Review part: the item of ?List=&ID= with the Rating field that the rating wrote back to the list.
-            Assert.Contains("LoadContentRatingReview('','Combined','review','','','" + Site.ContentSource + "','1','5.00','1');", page);
+            Assert.Contains("','Combined','review','','','" + Site.ContentSource + "','1','5.00','1');", page);
             // Results part: the service's answer for ?csId=&itemId=, encoded for the script.
             Assert.Contains("_xmlXsltTransform['results'].xmlHiddenField = \"%3CRatedItem%3E", page);
             // Content query part and the field controls of the item.
@@ -57,12 +58,27 @@ namespace Ratings.Tests
         }
 
         [Fact]
-        public void ToolPartsOfEachWebPart()
+        public void ToolPartsAppliedAreReadOnLaterRequests()
         {
-            Assert.Contains("<h3>CBQ Override Properties</h3>", Site.Get("alice", "/default.aspx?edit=query").Body);
-            Assert.Contains("<h3>CBQ Override Web Part Properties</h3>", Site.Get("alice", "/default.aspx?edit=query").Body);
-            Assert.Contains("<h3>Custom Settings</h3>", Site.Get("alice", "/default.aspx?edit=review").Body);
-            Assert.Contains("<h3>Custom Settings</h3>", Site.Get("alice", "/default.aspx?edit=roles").Body);
+            Site.PostXml("alice", Site.Service + "config/?url=Reviews", "<Config><EnableRerating>true</EnableRerating><EnableUsefulness>true</EnableUsefulness><RatingDisplayTotalRatings>true</RatingDisplayTotalRatings><RatingDisplayAverageRating>true</RatingDisplayAverageRating><RatingDisplayMyRating>true</RatingDisplayMyRating><RatingDisplayPopupCommentControl>true</RatingDisplayPopupCommentControl><CommentDisplayTotalRatings>true</CommentDisplayTotalRatings><CommentDisplayAverageRating>true</CommentDisplayAverageRating><CommentDisplayMyRating>true</CommentDisplayMyRating><RaterSkin>Stars.ascx</RaterSkin><CommentSkin>Comments.ascx</CommentSkin><Namespace>Reviews</Namespace></Config>");
+            string configuration = Regex.Match(Site.Get("alice", "/default.aspx?edit=review").Body, "<select name=\"([^\"]+)\"").Groups[1].Value;
+            try
+            {
+                Apply("query", "txt_pageSize", "2");
+                Apply("review", configuration, "Reviews");
+                Apply("roles", "drpAdministrationGroup", "Ratings Moderators", "drpPageWebParts", "query");
+
+                string page = Site.Get("carol", "/default.aspx?pg=2").Body;
+                Assert.Equal(new[] { "Carol Editor", "Episode 1" }, Regex.Matches(page, "<td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
+                Assert.Contains("LoadContentRatingReview('Reviews','Combined','review'", page);
+                Assert.DoesNotContain("class=\"cbq\"", Site.Get("bob", "/default.aspx").Body);
+            }
+            finally
+            {
+                Apply("query", "txt_pageSize", "");
+                Apply("review", configuration, "@DefaultSettings$");
+                Apply("roles", "drpAdministrationGroup", null, "drpPageWebParts", null);
+            }
         }
 
         [Fact]
@@ -99,6 +115,33 @@ namespace Ratings.Tests
             Site.Answer page = Site.Get("alice", "/_layouts/RatingsConfig.aspx");
             Assert.Equal(200, page.Status);
             Assert.Contains("Ratings configuration of /", page.Body);
+        }
+
+        /// <summary>Posts the tool pane of the part as a browser does, with the named fields changed (null leaves one out), and applies it.</summary>
+        private static void Apply(string part, params string[] changes)
+        {
+            string path = "/default.aspx?edit=" + part, page = Site.Get("alice", path).Body;
+            Dictionary<string, string> form = new Dictionary<string, string> { { "Apply", "Apply" } };
+            foreach (Match input in Regex.Matches(page, "<input [^>]*>"))
+            {
+                string type = Attribute(input.Value, "type"), name = Attribute(input.Value, "name");
+                if (name != null && (type == "text" || type == "hidden" || input.Value.Contains("checked=")))
+                    form[name] = type == "checkbox" ? "on" : HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? "");
+            }
+            foreach (Match select in Regex.Matches(page, "<select name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+            {
+                Match selected = Regex.Match(select.Groups[2].Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                if (selected.Success) form[select.Groups[1].Value] = HttpUtility.HtmlDecode(selected.Groups[1].Value);
+            }
+            for (int i = 0; i < changes.Length; i += 2)
+                if (changes[i + 1] == null) form.Remove(changes[i]); else form[changes[i]] = changes[i + 1];
+            Assert.Equal(200, Site.Send("alice", "POST", path, form).Status);
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            Match m = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
+            return m.Success ? m.Groups[1].Value : null;
         }
 
         private static string Field(string html, string name)

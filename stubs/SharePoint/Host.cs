@@ -1,6 +1,6 @@
 // Stand-in for the SharePoint host's start (not SharePoint itself): an HTTP module of the stand-in
 // site. When the site is created on the first request it builds the site's content from
-// App_Data/site.xml (fixed ids, lists, fields, items, files), activates the features named there with their
+// App_Data/site.xml (fixed ids, lists, fields, items, files, groups and their members), activates the features named there with their
 // properties, as SharePoint does when a feature is activated on a site collection, and then stores
 // the settings named there (what an administrator would set in the configuration lists afterwards).
 // A setting's value "appSettings:key" is read from web.config's appSettings.
@@ -69,6 +69,12 @@ namespace Microsoft.SharePoint
             if (doc.DocumentElement.HasAttribute("WebId")) site.RootWeb.ID = new Guid(doc.DocumentElement.GetAttribute("WebId"));
             foreach (XmlElement list in doc.SelectNodes("/Site/List"))
                 AddList(site.RootWeb, list);
+            foreach (XmlElement group in doc.SelectNodes("/Site/Group"))
+            {
+                site.RootWeb.SiteGroups.Add(group.GetAttribute("Name"));
+                foreach (XmlElement member in group.SelectNodes("Member"))
+                    site.RootWeb.SiteGroups[group.GetAttribute("Name")].AddUser(member.GetAttribute("Name"));
+            }
 
             foreach (XmlElement feature in doc.SelectNodes("/Site/Feature"))
             {

@@ -102,6 +102,36 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>The page's web part manager (Mono has none): here the page, which finds the parts placed on it.</summary>
         public new Control WebPartManager { get { return Page; } }
 
+        /// <summary>The stored properties of the parts (WebPartStorage or Personalizable), by page path and part ID, kept in memory.</summary>
+        private static readonly Dictionary<string, Dictionary<string, object>> Stored = new Dictionary<string, Dictionary<string, object>>();
+
+        private System.Reflection.PropertyInfo[] StoredProperties
+        {
+            get
+            {
+                return GetType().GetProperties().Where(p => p.CanWrite && (p.IsDefined(typeof(WebPartStorageAttribute), true)
+                    || p.IsDefined(typeof(AspWebParts.PersonalizableAttribute), true))).ToArray();
+            }
+        }
+
+        private string StorageKey { get { return Context.Request.Path + "|" + ID; } }
+
+        /// <summary>As the host does, the part starts from its stored properties, before its own OnInit code reads them.</summary>
+        protected override void OnInit(EventArgs e)
+        {
+            Dictionary<string, object> values;
+            lock (Stored)
+                if (Stored.TryGetValue(StorageKey, out values))
+                    foreach (var property in StoredProperties) property.SetValue(this, values[property.Name], null);
+            base.OnInit(e);
+        }
+
+        /// <summary>Stores the part's properties, as the host does once the tool pane is applied.</summary>
+        internal void SaveProperties()
+        {
+            lock (Stored) Stored[StorageKey] = StoredProperties.ToDictionary(p => p.Name, p => p.GetValue(this, null));
+        }
+
         /// <summary>The host's own tool parts: the common properties and the custom properties.</summary>
         public virtual ToolPart[] GetToolParts()
         {
@@ -130,7 +160,11 @@ namespace Microsoft.SharePoint.WebPartPages
                     Controls.Add(toolPart);
                 }
             Button apply = new Button { ID = "Apply", Text = "Apply" };
-            apply.Click += delegate { foreach (ToolPart toolPart in _parts) toolPart.ApplyChanges(); };
+            apply.Click += delegate
+            {
+                foreach (ToolPart toolPart in _parts) toolPart.ApplyChanges();
+                if (part != null) part.SaveProperties();
+            };
             Controls.Add(apply);
             base.OnInit(e);
         }
@@ -142,6 +176,9 @@ namespace Microsoft.SharePoint.WebPartPages
         public ToolPane ParentToolPane { get; internal set; }
         public AspWebParts.WebPart WebPartToEdit { get { return ParentToolPane.SelectedWebPart; } }
         public virtual void ApplyChanges() { EnsureChildControls(); }
+
+        /// <summary>The host builds the tool part's controls before the posted values are loaded into them.</summary>
+        protected override void OnLoad(EventArgs e) { EnsureChildControls(); base.OnLoad(e); }
         public virtual void SyncChanges() { }
         public virtual void CancelChanges() { }
 
@@ -165,24 +202,27 @@ namespace Microsoft.SharePoint.WebPartPages
         public override void ApplyChanges() { base.ApplyChanges(); ParentToolPane.SelectedWebPart.Title = _title.Text; }
     }
 
-    /// <summary>The host's tool part for the properties marked WebBrowsable.</summary>
+    /// <summary>The host's tool part for the properties marked WebBrowsable; it applies the values changed in it, so that
+    /// what the part's own tool parts applied stands.</summary>
     public class CustomPropertyToolPart : ToolPart
     {
+        private readonly List<TextBox> _changed = new List<TextBox>();
         public CustomPropertyToolPart() { Title = "Miscellaneous"; }
         protected override void CreateChildControls()
         {
             foreach (var property in ParentToolPane.SelectedWebPart.GetType().GetProperties()
                 .Where(p => p.CanWrite && p.PropertyType == typeof(string) && p.GetCustomAttributes(typeof(AspWebParts.WebBrowsableAttribute), true).Length > 0))
-                Controls.Add(new TextBox { ID = property.Name, Text = (string)property.GetValue(ParentToolPane.SelectedWebPart, null) });
+            {
+                TextBox box = new TextBox { ID = property.Name, Text = (string)property.GetValue(ParentToolPane.SelectedWebPart, null) };
+                box.TextChanged += delegate { _changed.Add(box); };
+                Controls.Add(box);
+            }
         }
         public override void ApplyChanges()
         {
             base.ApplyChanges();
-            foreach (Control control in Controls)
-            {
-                TextBox box = control as TextBox;
-                if (box != null) ParentToolPane.SelectedWebPart.GetType().GetProperty(box.ID).SetValue(ParentToolPane.SelectedWebPart, box.Text, null);
-            }
+            foreach (TextBox box in _changed)
+                ParentToolPane.SelectedWebPart.GetType().GetProperty(box.ID).SetValue(ParentToolPane.SelectedWebPart, box.Text, null);
         }
     }
 

@@ -751,6 +751,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             // part are preselected.
             SPGroupCollection administrationGroupCollection = GetAdministrationGroupCollection();
             _drpAdministrationGroup = new ListBox();
+            _drpAdministrationGroup.ID = "drpAdministrationGroup";
             _drpAdministrationGroup.SelectionMode = ListSelectionMode.Multiple;
             ListItem listItem = null;
             foreach (SPGroup administrationGroup in administrationGroupCollection)
@@ -791,6 +792,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             // ID.
             Dictionary<string, string> webPartList = GetPageWebPartList(Page.Request.Url.AbsolutePath,WebPartToEdit.ID);
             _drpPageWebParts = new ListBox();
+            _drpPageWebParts.ID = "drpPageWebParts";
             _drpPageWebParts.SelectionMode = ListSelectionMode.Multiple;
             ListItem listItem = null;
             foreach (string key in webPartList.Keys)
