@@ -21,7 +21,7 @@ if [ "$1" = --background ]; then
     nohup mono "$SITE/bin/XspHost.exe" "$SITE" "$PORT" >"$LOG" 2>&1 &
     echo $! >"${RATINGS_STORE_DIR:-/tmp/ratings-store}/site.pid"
     for i in $(seq 100); do
-        curl -s -o /dev/null "http://127.0.0.1:$PORT/_layouts/RatingsConfig.aspx" && exit 0
+        curl -s -o /dev/null "http://127.0.0.1:$PORT/ContentRatingResourceFiles/Skins/Raters/Stars.ascx" && exit 0
         sleep 0.3
     done
     cat "$LOG" >&2

@@ -60,13 +60,12 @@ namespace Ratings.Tests
         [Fact]
         public void ToolPartsAppliedAreReadOnLaterRequests()
         {
-            Site.PostXml("alice", Site.Service + "config/?url=Reviews", "<Config><EnableRerating>true</EnableRerating><EnableUsefulness>true</EnableUsefulness><RatingDisplayTotalRatings>true</RatingDisplayTotalRatings><RatingDisplayAverageRating>true</RatingDisplayAverageRating><RatingDisplayMyRating>true</RatingDisplayMyRating><RatingDisplayPopupCommentControl>true</RatingDisplayPopupCommentControl><CommentDisplayTotalRatings>true</CommentDisplayTotalRatings><CommentDisplayAverageRating>true</CommentDisplayAverageRating><CommentDisplayMyRating>true</CommentDisplayMyRating><RaterSkin>Stars.ascx</RaterSkin><CommentSkin>Comments.ascx</CommentSkin><Namespace>Reviews</Namespace></Config>");
             string configuration = Regex.Match(Site.Get("alice", "/default.aspx?edit=review").Body, "<select name=\"([^\"]+)\"").Groups[1].Value;
             try
             {
-                Apply("query", "txt_pageSize", "2");
-                Apply("review", configuration, "Reviews");
-                Apply("roles", "drpAdministrationGroup", "Ratings Moderators", "drpPageWebParts", "query");
+                Submit("/default.aspx?edit=query", "Apply", "txt_pageSize", "2");
+                Submit("/default.aspx?edit=review", "Apply", configuration, "Reviews");
+                Submit("/default.aspx?edit=roles", "Apply", "drpAdministrationGroup", "Ratings Moderators", "drpPageWebParts", "query");
 
                 string page = Site.Get("carol", "/default.aspx?pg=2").Body;
                 Assert.Equal(new[] { "Carol Editor", "Episode 1" }, Regex.Matches(page, "<td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
@@ -75,9 +74,9 @@ namespace Ratings.Tests
             }
             finally
             {
-                Apply("query", "txt_pageSize", "");
-                Apply("review", configuration, "@DefaultSettings$");
-                Apply("roles", "drpAdministrationGroup", null, "drpPageWebParts", null);
+                Submit("/default.aspx?edit=query", "Apply", "txt_pageSize", "");
+                Submit("/default.aspx?edit=review", "Apply", configuration, "@DefaultSettings$");
+                Submit("/default.aspx?edit=roles", "Apply", "drpAdministrationGroup", null, "drpPageWebParts", null);
             }
         }
 
@@ -110,18 +109,32 @@ namespace Ratings.Tests
         }
 
         [Fact]
-        public void RatingsConfigPageAnswers()
+        public void RatingsConfigEnablesAndDisablesRatingsOfAList()
         {
-            Site.Answer page = Site.Get("alice", "/_layouts/RatingsConfig.aspx");
-            Assert.Equal(200, page.Status);
-            Assert.Contains("Ratings configuration of /", page.Body);
+            const string list = "List=%7B6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0003%7D";
+            string page = Site.Get("alice", "/_layouts/RatingsConfig.aspx?" + list).Body;
+            Assert.Contains("<option selected=\"selected\" value=\"Stars.ascx\">", page);
+            Assert.Contains("enableRatings = true;", page);
+
+            Submit("/_layouts/RatingsConfig.aspx?" + list, "btnSubmit", "drpConfiguration", "Reviews", "chkEnableRatings", "on");
+            string fields = Site.Get("alice", "/default.aspx?" + list + "&ID=1").Body;
+            Assert.Contains("title=\"Rating\"", fields);
+            Assert.Contains("title=\"AverageRating\"", fields);
+            Assert.Contains("title=\"TotalRatings\"", fields);
+            string configuration = Site.Get("alice", Site.Service + "config/-x-@6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0003/?isListId=true").Body;
+            Assert.Equal("False", Site.Value(configuration, "isDefault"));
+            Assert.Equal("false", Site.Value(configuration, "EnableRerating"));
+            Assert.Contains("<span id=\"lblCurrentConfigurationValue\">Reviews</span>", Site.Get("alice", "/_layouts/RatingsConfig.aspx?" + list).Body);
+
+            Submit("/_layouts/RatingsConfig.aspx?" + list, "btnSubmit", "chkEnableRatings", null);
+            Assert.DoesNotContain("title=\"Rating\"", Site.Get("alice", "/default.aspx?" + list + "&ID=1").Body);
         }
 
-        /// <summary>Posts the tool pane of the part as a browser does, with the named fields changed (null leaves one out), and applies it.</summary>
-        private static void Apply(string part, params string[] changes)
+        /// <summary>Posts the page's form as a browser does, with the named fields changed (null leaves one out), by the named button.</summary>
+        private static void Submit(string path, string button, params string[] changes)
         {
-            string path = "/default.aspx?edit=" + part, page = Site.Get("alice", path).Body;
-            Dictionary<string, string> form = new Dictionary<string, string> { { "Apply", "Apply" } };
+            string page = Site.Get("alice", path).Body;
+            Dictionary<string, string> form = new Dictionary<string, string> { { button, "x" } };
             foreach (Match input in Regex.Matches(page, "<input [^>]*>"))
             {
                 string type = Attribute(input.Value, "type"), name = Attribute(input.Value, "name");

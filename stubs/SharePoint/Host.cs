@@ -1,6 +1,6 @@
 // Stand-in for the SharePoint host's start (not SharePoint itself): an HTTP module of the stand-in
 // site. When the site is created on the first request it builds the site's content from
-// App_Data/site.xml (fixed ids, lists, fields, items, files, groups and their members), activates the features named there with their
+// App_Data/site.xml (fixed ids, site columns, lists, fields, items, files, groups and their members), activates the features named there with their
 // properties, as SharePoint does when a feature is activated on a site collection, and then stores
 // the settings named there (what an administrator would set in the configuration lists afterwards).
 // A setting's value "appSettings:key" is read from web.config's appSettings.
@@ -67,6 +67,8 @@ namespace Microsoft.SharePoint
             XmlDocument doc = new XmlDocument();
             doc.Load(HostingEnvironment.MapPath("~/App_Data/site.xml"));
             if (doc.DocumentElement.HasAttribute("WebId")) site.RootWeb.ID = new Guid(doc.DocumentElement.GetAttribute("WebId"));
+            foreach (XmlElement field in doc.SelectNodes("/Site/Field"))
+                site.RootWeb.Fields.Add(NewField(site.RootWeb.Fields, field));
             foreach (XmlElement list in doc.SelectNodes("/Site/List"))
                 AddList(site.RootWeb, list);
             foreach (XmlElement group in doc.SelectNodes("/Site/Group"))
@@ -106,8 +108,7 @@ namespace Microsoft.SharePoint
             if (element.HasAttribute("ID")) list.ID = new Guid(element.GetAttribute("ID"));
             foreach (XmlElement field in element.SelectNodes("Field"))
             {
-                Type type = Type.GetType(field.GetAttribute("Class"), true);
-                list.Fields.Add((SPField)Activator.CreateInstance(type, list.Fields, field.GetAttribute("Type"), field.GetAttribute("Name")));
+                list.Fields.Add(NewField(list.Fields, field));
                 list.DefaultView.ViewFields.Add(list.Fields[field.GetAttribute("Name")]);
             }
             foreach (XmlElement row in element.SelectNodes("Item"))
@@ -121,6 +122,12 @@ namespace Microsoft.SharePoint
                     if (value.Name != "File") item[value.Name] = value.Value;
                 item.Update();
             }
+        }
+
+        private static SPField NewField(SPFieldCollection fields, XmlElement field)
+        {
+            Type type = Type.GetType(field.GetAttribute("Class"), true);
+            return (SPField)Activator.CreateInstance(type, fields, field.GetAttribute("Type"), field.GetAttribute("Name"));
         }
 
         private static string Value(XmlElement element)
