@@ -32,6 +32,8 @@ namespace Ratings.Tests
             Site.Answer unknown = Site.Get("alice", "/_layouts/Download.aspx?csId=" + Uri.EscapeDataString(Site.ContentSource) + "&itemId=99");
             Assert.Equal(500, unknown.Status);
             Assert.Contains("The Item Id provided", unknown.Body);
+            Assert.Contains("The File \"R&amp;D notes.pdf\" does not exist", Site.Get("alice", "/_layouts/Download.aspx?csId="
+                + Uri.EscapeDataString("{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0001}@{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0004}") + "&itemId=1&FileName=R%26D%20notes.pdf").Body);
             Assert.Contains("The List Id provided", Site.Get("alice", "/_layouts/Download.aspx?csId=" + Uri.EscapeDataString("{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0001}@{00000000-0000-0000-0000-000000000001}") + "&itemId=1").Body);
         }
 
@@ -45,9 +47,12 @@ namespace Ratings.Tests
             Assert.Contains("','Combined','review','','','" + Site.ContentSource + "','1','5.00','1');", page);
             // Results part: the service's answer for ?csId=&itemId=, encoded for the script.
             Assert.Contains("_xmlXsltTransform['results'].xmlHiddenField = \"%3CRatedItem%3E", page);
+            Assert.Contains("_xmlXsltTransform['ratings'].xmlHiddenField = \"%3CRatingCollection%3E", page);
             // Content query part and the field controls of the item.
             Assert.Contains("<td>Episode 1</td>", page);
             Assert.Contains("renderListRatingControl('{6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0002}','5.00,1','1',\"Episode%201\"", page);
+            // The item's url in the script of a list whose name holds a quote.
+            Assert.Contains("\",'Lists/Host\\u0027sPicks/1_.000','',", Site.Get("alice", "/default.aspx?List=%7B6f1c9a8e-0c52-4a51-9d5e-2f4b1b3a0004%7D&ID=1").Body);
         }
 
         [Fact]
@@ -55,6 +60,16 @@ namespace Ratings.Tests
         {
             string page = Site.Get("alice", "/default.aspx?SF1=Title&SO1=false&FO1=BeginsWith&FF1=Title&FT1=Text&FV1=Episode").Body;
             Assert.Equal(new[] { "6", "5", "4", "3", "2", "1" }, Regex.Matches(page, "<td>Episode (\\d)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
+            // A query override of several lines with its own Where keeps it beside the filter.
+            try
+            {
+                Submit("/default.aspx?edit=query", "Apply", "Query_HIDDEN", "<Where>\n<BeginsWith><FieldRef Name='Title' /><Value Type='Text'>Episode</Value></BeginsWith>\n</Where>");
+                Assert.Equal(new[] { "Episode 3" }, Regex.Matches(Site.Get("alice", "/default.aspx?FO1=Contains&FF1=Title&FT1=Text&FV1=3").Body, "<td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value));
+            }
+            finally
+            {
+                Submit("/default.aspx?edit=query", "Apply", "Query_HIDDEN", "");
+            }
         }
 
         [Fact]
@@ -84,7 +99,7 @@ namespace Ratings.Tests
         public void ModifyRatingsSearchesAndProcessRatingSavesTheComment()
         {
             Site.AddItem("alice", 6);
-            string ratingId = Site.Value(Site.Rate("alice", 6, 4, "Searchable podcast words").Body, "ratingid");
+            string ratingId = Site.Value(Site.Rate("alice", 6, 4, "Searchable podcast words &amp; more").Body, "ratingid");
 
             Site.Answer empty = Site.Get("alice", "/_layouts/ModifyRatings.aspx");
             Site.Answer found = Site.Send("alice", "POST", "/_layouts/ModifyRatings.aspx", new Dictionary<string, string>
@@ -98,12 +113,13 @@ namespace Ratings.Tests
             string process = "/_layouts/ProcessRating.aspx?RatingId=" + ratingId;
             Site.Answer shown = Site.Get("alice", process);
             Assert.Contains("Alice Reader", shown.Body);
+            Assert.Contains("Searchable podcast words &amp; more</textarea>", shown.Body);
             Site.Answer saved = Site.Send("alice", "POST", process, new Dictionary<string, string>
             {
-                { "__VIEWSTATE", Field(shown.Body, "__VIEWSTATE") }, { "txtRatingCommentValue", "Edited by the moderator" }, { "btnSubmit", "Save" },
+                { "__VIEWSTATE", Field(shown.Body, "__VIEWSTATE") }, { "txtRatingCommentValue", "Edited & approved" }, { "btnSubmit", "Save" },
             });
             Assert.Contains("ClosePopUp('true');", saved.Body);
-            Assert.Equal("Edited by the moderator", Site.Value(Site.Get("alice", Site.Items + "6/user").Body, "comment"));
+            Assert.Equal("Edited &#38;amp&#59; approved", Site.Value(Site.Get("alice", Site.Items + "6/user").Body, "comment"));
 
             Assert.Contains("There is no Rating data available for Ratingid -1", Site.Get("alice", "/_layouts/ProcessRating.aspx").Body);
         }

@@ -73,6 +73,7 @@ namespace Ratings.Tests
             Assert.Equal("1020", missing.Number);
 
             Site.AddItem("alice", 5);
+            Assert.Equal(500, Site.AddItem("alice", 5).Status);
             string ratingId = Site.Value(Site.Rate("alice", 5, 2, "Mine").Body, "ratingid");
             Site.Answer twice = Site.Rate("alice", 5, 3, "Again");
             Assert.Equal(405, twice.Status);
@@ -80,8 +81,11 @@ namespace Ratings.Tests
             Site.Answer others = Site.PostXml("bob", Site.Items + "5/Ratings", "<Rating><ratingid>" + ratingId + "</ratingid><rating>1</rating><comment>Mine now</comment></Rating>");
             Assert.Equal(405, others.Status);
             Assert.Equal("2", Site.Value(Site.Get("alice", Site.Items + "5/user").Body, "rating"));
-            Assert.Equal(200, Site.PostXml("alice", Site.Items + "5/Ratings", "<Rating><ratingid>" + ratingId + "</ratingid><rating>1</rating><comment>Changed</comment></Rating>").Status);
-            Assert.Equal("1", Site.Value(Site.Get("alice", Site.Items + "5/user").Body, "rating"));
+            Assert.Equal(200, Site.PostXml("alice", Site.Items + "5/Ratings", "<Rating><ratingid>" + ratingId + "</ratingid><rating>1</rating><comment>Changed &lt;b&gt;</comment></Rating>").Status);
+            string changed = Site.Get("alice", Site.Items + "5/user").Body;
+            Assert.Equal("1", Site.Value(changed, "rating"));
+            // An edited comment is stored encoded, as an added one is.
+            Assert.Equal("Changed &#38;lt&#59;b&#38;gt&#59;", Site.Value(changed, "comment"));
 
             // A user missing from the site's user list, and an outside site with no grant to a namespace.
             Assert.Equal("1070", Site.Rate("dave", 5, 4, "Who").Number);

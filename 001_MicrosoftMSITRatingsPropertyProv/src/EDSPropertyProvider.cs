@@ -93,7 +93,7 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
                 try {
                     // The identity is switched before Open, so the connection is opened under that
                     // identity.
-                    Utility.UseAppPoolIdentity(_cxt);
+                    Utility.UseAppPoolIdentity(ref _cxt);
                     cn.Open();
                     SqlCommand cmd = new SqlCommand();
                     cmd.Connection = cn;

@@ -303,7 +303,7 @@ namespace Microsoft.ObviDor
         {
             string returnValue = queryString;
 
-            Match orgWhereStatement = Regex.Match(queryString, @"(?<start>.*)<where>(?<content>.*)</where>(?<end>.*)", RegexOptions.IgnoreCase);
+            Match orgWhereStatement = Regex.Match(queryString, @"(?<start>.*)<where>(?<content>.*)</where>(?<end>.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             string filterQueryStatement = String.Empty;
             if (orgWhereStatement.Success)

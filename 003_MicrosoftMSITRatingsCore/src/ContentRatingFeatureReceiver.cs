@@ -74,8 +74,13 @@ namespace Microsoft.MSIT.RatingsCore
 
             modification.Owner = this.GetType().FullName;
 
+            // The stored entry is another instance than this one, so it is found by name and owner.
             if (remove)
-                SPWebService.ContentService.WebConfigModifications.Remove(modification);
+            {
+                foreach (SPWebConfigModification stored in new List<SPWebConfigModification>(SPWebService.ContentService.WebConfigModifications))
+                    if (stored.Name == modification.Name && stored.Owner == modification.Owner)
+                        SPWebService.ContentService.WebConfigModifications.Remove(stored);
+            }
             else
                 SPWebService.ContentService.WebConfigModifications.Add(modification);
 

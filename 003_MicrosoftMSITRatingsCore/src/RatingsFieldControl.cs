@@ -47,8 +47,8 @@ namespace Microsoft.MSIT.RatingsCore
             
                 string defaultConfigurationName = RatingsFieldHelper.FetchListConfigurationName(Web.ID, ListId);
 
-                string script = "<script>renderListRatingControl('{" + ListId + "}','" + _fieldValue + "','" + ItemId + "',\""
-                    + GlobalObject.encodeURIComponent(ListItem["Title"]) + "\",'" + ListItem.Url + "','" + defaultConfigurationName + "','{" + Web.ID + "}');</script>";
+                string script = "<script>renderListRatingControl('{" + ListId + "}','" + HttpUtility.JavaScriptStringEncode(_fieldValue) + "','" + ItemId + "',\""
+                    + GlobalObject.encodeURIComponent(ListItem["Title"]) + "\",'" + HttpUtility.JavaScriptStringEncode(ListItem.Url) + "','" + HttpUtility.JavaScriptStringEncode(defaultConfigurationName) + "','{" + Web.ID + "}');</script>";
 
                 Controls.Add(new LiteralControl(script));
             }
@@ -60,13 +60,13 @@ namespace Microsoft.MSIT.RatingsCore
         }
 
         /// <summary>
-        /// Saves the rating back to the list item on postback.
+        /// Saves the rating back to the list item on a postback that changed it.
         /// </summary>
         public override void Dispose()
         {
             try
             {
-                if (Page.IsPostBack)
+                if (Page.IsPostBack && Convert.ToString(ListItem["Rating"]) != (_fieldValue ?? String.Empty))
                 {
                     ListItem["Rating"] = _fieldValue;
                     ListItem.SystemUpdate(false);

@@ -67,7 +67,7 @@ namespace Microsoft.MSIT.RatingsCore
 
             try
             {
-                sPWeb = SPContext.Current.Site.RootWeb;
+                sPWeb = SPContext.Current.Site.OpenWeb(SPContext.Current.Site.RootWeb.ID);
                 SPFolder sPFolder = sPWeb.GetFolder(filesPath);
                 SPFileCollection sPFiles = sPFolder.Files;
                 skinNames = new List<string>(sPFiles.Count);
@@ -123,7 +123,7 @@ namespace Microsoft.MSIT.RatingsCore
                 SPWeb sPWeb = null;
                 try
                 {
-                    sPWeb = sPSite.RootWeb;
+                    sPWeb = sPSite.OpenWeb(sPSite.RootWeb.ID);
 
                     SPField ratingsField = sPWeb.Fields.GetFieldByInternalName("Rating");
                     list.Fields.Add(ratingsField);

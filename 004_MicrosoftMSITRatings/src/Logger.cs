@@ -49,7 +49,7 @@ namespace Microsoft.MSIT.Ratings
             WindowsImpersonationContext cxt = null;
             try
             {
-                Utility.UseAppPoolIdentity(cxt);
+                Utility.UseAppPoolIdentity(ref cxt);
                 using (EventLog eventLog = new EventLog())
                 {
                     // Source must be set before WriteEntry; the entry is recorded under that

@@ -50,7 +50,7 @@ namespace Microsoft.MSIT.Ratings
             {
                 // Force app pool identity for this so write to log will be successfull regardless of
                 // user identity impersonated on the thread in the current request
-                UseAppPoolIdentity(cxt);
+                UseAppPoolIdentity(ref cxt);
                 _logger.Write(eventLogType, msg);
             }
             finally
@@ -91,7 +91,7 @@ namespace Microsoft.MSIT.Ratings
         /// Impersonate with IntPtr.Zero reverts the thread to the process identity. The call is
         /// skipped when the thread already runs as SYSTEM.
         /// </summary>
-        public static void UseAppPoolIdentity(WindowsImpersonationContext cxt)
+        public static void UseAppPoolIdentity(ref WindowsImpersonationContext cxt)
         {
             if (!WindowsIdentity.GetCurrent().IsSystem)
             {
@@ -156,7 +156,7 @@ namespace Microsoft.MSIT.Ratings
             {
                 // Force app pool identity for this so it will work regardless of user identity impersonated 
                 // on the thread in the current request
-                UseAppPoolIdentity(cxt);
+                UseAppPoolIdentity(ref cxt);
                 // The check comes first because CreateEventSource throws when the source already
                 // exists, so the source is created only when it is missing on the machine.
                 if (!EventLog.SourceExists("SPP Ratings"))

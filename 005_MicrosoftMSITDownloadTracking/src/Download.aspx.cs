@@ -1089,11 +1089,13 @@ namespace Microsoft.MSIT.DownloadTracking
                         if (chunkSize > bytesToRead)
                             chunkSize = bytesToRead;
 
-                        InputStream.Read(buffer, 0, chunkSize);
-                        Response.OutputStream.Write(buffer, 0, chunkSize);
+                        int bytesRead = InputStream.Read(buffer, 0, chunkSize);
+                        if (bytesRead <= 0)
+                            break;
+                        Response.OutputStream.Write(buffer, 0, bytesRead);
 
                         //shift the ball forward.
-                        remaining += chunkSize;
+                        remaining += bytesRead;
                         chunks++;
                     }
                 }
@@ -1192,7 +1194,7 @@ namespace Microsoft.MSIT.DownloadTracking
             //though, let's not forget about LFS!
             if (IsLfsItem && RequestedFile == null)
             {
-                SetError("The File \"" + FileName + "\" does not exist at this location.");
+                SetError("The File \"" + HttpUtility.HtmlEncode(FileName) + "\" does not exist at this location.");
                 return true;
             }
 

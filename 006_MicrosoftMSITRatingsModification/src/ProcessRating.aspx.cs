@@ -167,8 +167,9 @@ namespace Microsoft.MSIT.RatingsModification
                     if (temp != null)
                     {
                         // The comment goes into the editable text box rather than a label, so it
-                        // becomes the value the submit handler saves back.
-                        txtRatingCommentValue.Text = temp.ToString();
+                        // becomes the value the submit handler saves back; it is stored encoded
+                        // and shown as it was written, since saving encodes it again.
+                        txtRatingCommentValue.Text = System.Web.HttpUtility.HtmlDecode(temp.ToString());
                     }
                 }
             }

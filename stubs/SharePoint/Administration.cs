@@ -59,13 +59,6 @@ namespace Microsoft.SharePoint.Administration
         public string Name { get; set; }
         public string Value { get; set; }
         public string Owner { get; set; }
-
-        public override bool Equals(object obj)
-        {
-            SPWebConfigModification other = obj as SPWebConfigModification;
-            return other != null && other.Path == Path && other.Name == Name && other.Owner == Owner;
-        }
-        public override int GetHashCode() { return (Path + Name + Owner).GetHashCode(); }
     }
 
     /// <summary>The web application service; its web.config changes are kept here (the stand-in site's web.config already holds them).</summary>

@@ -182,7 +182,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
                     "_xmlXsltTransform['" + ClientID + "'].xmlHiddenField = \"" + xmlHiddenField + "\";" +
                     "_xmlXsltTransform['" + ClientID + "'].xsltHiddenField = \"" +
                      Microsoft.JScript.GlobalObject.encodeURIComponent(xslt) + "\";";
-                    Page.ClientScript.RegisterClientScriptBlock(GetType(), "strJavaScript", strJavaScript, true);
+                    Page.ClientScript.RegisterClientScriptBlock(GetType(), "strJavaScript" + ClientID, strJavaScript, true);
                     if (OverrideCss && !String.IsNullOrEmpty(CssLocation))
                     {
                         HtmlLink link = new HtmlLink();
@@ -192,7 +192,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
                         Page.Header.Controls.Add(link);
                     }
                     else if (!String.IsNullOrEmpty(CssForXml))
-                        Page.ClientScript.RegisterClientScriptBlock(GetType(), "StyleSheet", "<style type=\"text/css\">" + CssForXml + "</style>");
+                        Page.ClientScript.RegisterClientScriptBlock(GetType(), "StyleSheet" + ClientID, "<style type=\"text/css\">" + CssForXml + "</style>");
                 }
             }
             catch (Exception ex)
@@ -240,7 +240,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
 
                     if (queryStringValue != null)
                         xmlWebServiceAddress = xmlWebServiceAddress.Replace(match.Value,
-                                                    queryStringValue);
+                                                    Uri.EscapeDataString(queryStringValue));
                     else
                     {
                         Label label = new Label();

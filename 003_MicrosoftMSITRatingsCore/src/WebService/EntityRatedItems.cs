@@ -160,10 +160,11 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                         }
                         catch (System.Data.SqlClient.SqlException ex)
                         {
-                            if (ex.ErrorCode == 50003)
+                            if (ex.Number == 50003)
                             {
                                 throw new RatingServiceException("Index violation in the database, probably a result of a user inserting a duplicate rating.", 1030);
                             }
+                            throw;
                         }
                         updatedRatingNode = rtg.Xml;
                     }

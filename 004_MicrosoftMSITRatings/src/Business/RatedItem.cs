@@ -54,8 +54,9 @@ namespace Microsoft.MSIT.Ratings.Business
         /// </summary>
         bool _collectionChanged;
         /// <summary>
-        /// True for items read from the store or built from a store row. It makes Update call
-        /// UpdateItem instead of AddItem, and makes the Xml setter keep the existing item id.
+        /// True for items read from the store, built from a store row or added by Update. It makes
+        /// Update call UpdateItem instead of AddItem, and makes the Xml setter keep the existing
+        /// item id.
         /// </summary>
         bool _itemExistsInStore;
         #endregion
@@ -200,6 +201,7 @@ namespace Microsoft.MSIT.Ratings.Business
                     else
                         _ratings = new RatingCollection(_itemId, _store,
                              _pageNumber, _rowLimit, _sort, _sortDir);
+                    _ratings.OnUpdate += new OnUpdateEventHandler(ratings_OnUpdateEvent);
                 }
                 return _ratings;
             }
@@ -304,7 +306,11 @@ namespace Microsoft.MSIT.Ratings.Business
                         _store.ContentSourceId), 
                         1010, sqlExc));
                 }
+                throw;
             }
+            _itemExistsInStore = true;
+            if (_ratings != null)
+                _ratings.Dispose();
             // this will reset the two aggregate properties above by calling GetRatedItem
             _ratings = new RatingCollection(_itemId, _store);
             // The subscription lets later rating changes in the new collection mark the aggregates

@@ -517,9 +517,11 @@ namespace Microsoft.MSIT.Ratings.Business
                 {
                     throw (new RatingServiceException("This rating already exists.", 1030, sqlExc));
                 }
+                throw;
             }
             // Replaces the collection created under id -1 with one for the id just assigned.
             _ratingComments = new RatingCommentCollection(_store, _ratingId);
+            _ratingComments.OnUpdate += new OnUpdateEventHandler(ratingComments_OnUpdateEvent);
             
             // if content item is open, notify it of change
             if (OnUpdate != null)

@@ -3,9 +3,9 @@
  * time they are read, and caches them as Rating objects, either all of them or one sorted page.
  * Each reader of the contents (the position indexer, Xml, AllRatingsTable, Count, enumeration and
  * CopyTo) calls GetRatings while the cache is null. GetRatings fills _table and _totalRatings, and
- * LoadList then turns each row into a Rating. Add and the user-id indexer clear the cache, so the
- * next read queries again. Ratings built by an instance are subscribed to rating_OnUpdateEvent,
- * which re-raises their updates through the collection's own OnUpdate event.
+ * LoadList then turns each row into a Rating. Add, DeleteById and the user-id indexer clear the
+ * cache, so the next read queries again. Ratings built by an instance are subscribed to
+ * rating_OnUpdateEvent, which re-raises their updates through the collection's own OnUpdate event.
  */
 using Microsoft.MSIT.Ratings.Store;
 namespace Microsoft.MSIT.Ratings.Business
@@ -286,9 +286,10 @@ namespace Microsoft.MSIT.Ratings.Business
         /// <param name="ratingId">The rating id.</param>
         public void DeleteById(int ratingId)
         {
-            // The deletion goes straight to the data service by id, and OnUpdate is then raised
-            // with the collection as sender.
+            // The deletion goes straight to the data service by id, the cache is cleared, and
+            // OnUpdate is then raised with the collection as sender.
             _service.DeleteRatingById(ratingId);
+            _ratings = null;
             if (this.OnUpdate != null)
             {
                 this.OnUpdate(this, null);
@@ -364,9 +365,11 @@ namespace Microsoft.MSIT.Ratings.Business
         /// <returns></returns>
         private Rating GetRatingByLobUserId(string lobUserId)
         {
-            // Only the first row is used; when the user has no rating for this item, Rows[0]
-            // throws IndexOutOfRangeException.
+            // Only the first row is used; when the user has no rating for this item, there is
+            // no rating to return.
             DataTable table = _service.GetRatingsByLobUserId(lobUserId, _itemId);
+            if (table.Rows.Count == 0)
+                return null;
             return CreateRating(table.Rows[0], _store);
         }
 

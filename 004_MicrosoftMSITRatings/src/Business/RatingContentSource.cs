@@ -160,10 +160,8 @@ namespace Microsoft.MSIT.Ratings.Business
         /// </returns>
         public string GetRatedItemCollectionXml(string itemIds)
         {
-            // itemIds is used only when nothing is loaded yet; after any earlier GetRatedItems
-            // call the cached list is serialized as it stands, whatever ids are passed.
-            if (_itemList == null)
-                GetRatedItems(itemIds);
+            // The items of itemIds are loaded anew, replacing any list an earlier call cached.
+            GetRatedItems(itemIds);
             StringBuilder builder = new StringBuilder();
             builder.Append("<RatedItemCollection><ratedItems>");
             // Each item contributes one RatedItem element, all inside a single ratedItems element;

@@ -81,7 +81,7 @@ namespace Microsoft.MSIT.Ratings.Store
                 // Force app pool identity for this so sure has access to Active Directory to perform
                 // permission checks, regardless of the user being impersonated on the thread in the 
                 // current request
-                Utility.UseAppPoolIdentity(_cxt);
+                Utility.UseAppPoolIdentity(ref _cxt);
 
                 // Setup DB command
                 conn.Open();
@@ -174,7 +174,7 @@ namespace Microsoft.MSIT.Ratings.Store
             try
             {
                 // Force app pool identity for this so it will work regardless of user identity impersonated on the thread in the current request
-                Utility.UseAppPoolIdentity(_cxt);
+                Utility.UseAppPoolIdentity(ref _cxt);
 
                 // Setup DB command
                 conn.Open();

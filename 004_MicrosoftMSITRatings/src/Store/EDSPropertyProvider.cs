@@ -131,7 +131,7 @@ namespace Microsoft.MSIT.Ratings.Store
 
             try
             {
-                Utility.UseAppPoolIdentity(_cxt);
+                Utility.UseAppPoolIdentity(ref _cxt);
 
                 // let's do the query
                 cn.Open();

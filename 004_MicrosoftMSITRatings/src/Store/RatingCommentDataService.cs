@@ -94,7 +94,7 @@ namespace Microsoft.MSIT.Ratings.Store
             procParam.Value = commentId;
             parameters[0] = procParam;
             procParam = new SqlParameter("@Comment", SqlDbType.NText);
-            procParam.Value = comment;
+            procParam.Value = HttpUtility.HtmlEncode(comment);
             parameters[1] = procParam;
 
             ExecProcedure("dbo.RatingComment_Update", parameters, outputParameters);

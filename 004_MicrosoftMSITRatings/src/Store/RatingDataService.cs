@@ -96,7 +96,7 @@ namespace Microsoft.MSIT.Ratings.Store
             input[2] = new SqlParameter("@ItemId", SqlDbType.VarChar, 4000);
             input[2].Value = itemId;
             input[3] = new SqlParameter("@Comment", SqlDbType.NText);
-            input[3].Value = comment;
+            input[3].Value = HttpUtility.HtmlEncode(comment);
             input[4] = new SqlParameter("@Rating", SqlDbType.Int, 4);
             input[4].Value = rating;
             input[5] = new SqlParameter("@Site", SqlDbType.VarChar, 50);
@@ -114,7 +114,7 @@ namespace Microsoft.MSIT.Ratings.Store
             input[0] = new SqlParameter("@RatingId", SqlDbType.Int, 4);
             input[0].Value = ratingId;
             input[1] = new SqlParameter("@Comment", SqlDbType.NText);
-            input[1].Value = comment;
+            input[1].Value = HttpUtility.HtmlEncode(comment);
 
             ExecProcedure("dbo.SaveRatingComments", input, null);
         }

@@ -118,7 +118,7 @@ namespace Microsoft.MSIT.Ratings.Store
             // SPContext.Current must be set, so this works only during a SharePoint request.
             string sitePath = SPContext.Current.Site.Url;
             
-            if (sitePath.IndexOf("https", StringComparison.InvariantCultureIgnoreCase) > -1)
+            if (sitePath.StartsWith("https", StringComparison.InvariantCultureIgnoreCase))
             {
                 return sitePath.Substring(8);
             }
