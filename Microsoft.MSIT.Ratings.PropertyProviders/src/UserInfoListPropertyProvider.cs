@@ -53,7 +53,7 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
                     SPListItem listItem = GetListItem(lobUserId, list);
                     if (listItem == null) {
                         // not in list of users allowed to do this.
-                        throw new RatingServiceException("Invalid user account.  Log in using primary windows account.",
+                        throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount,
                             (int)RatingServiceException.ErrorType.ReservedKeyInUse);
                     }
                     // Add throws if the bag already holds either key; a missing JobTitle field

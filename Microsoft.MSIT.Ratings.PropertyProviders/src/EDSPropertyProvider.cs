@@ -45,7 +45,7 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
             // No row means the id is unknown to the database, so the account is rejected before
             // any bag entry is written.
             if (table.Rows.Count == 0) {
-                throw new RatingServiceException("Invalid user account.  Log in using primary windows account.", 
+                throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount, 
                     (int)RatingServiceException.ErrorType.ReservedKeyInUse);
             }
             // The finally block releases the table even if a column lookup throws.

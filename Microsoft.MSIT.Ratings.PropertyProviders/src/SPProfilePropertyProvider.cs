@@ -77,9 +77,9 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
                 if (context == null) {
                     // can't run without SSP.
                     Utility.Log(System.Diagnostics.EventLogEntryType.Error, 
-                        "Profile Store is not configured.  Set up Profile Store or use a different property provider.");
+                        GlobalStrings.PropertyProvider_ProfileStoreNotConfigured);
                     throw new RatingServiceException(
-                        "Profile Store is not configured.  Set up Profile Store or use a different property provider.",
+                        GlobalStrings.PropertyProvider_ProfileStoreNotConfigured,
                         (int)RatingServiceException.ErrorType.ReservedKeyInUse);
                 }
                 // Both lookups below use the current HTTP request's logon identity name; the
@@ -88,7 +88,7 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
 
                 // must log in as a primary user.
                 if (!manager.UserExists(System.Web.HttpContext.Current.Request.LogonUserIdentity.Name)) {
-                    throw new RatingServiceException("Invalid user account.  Log in using primary windows account.",
+                    throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount,
                         (int)RatingServiceException.ErrorType.ReservedKeyInUse);
                 }
 
@@ -98,17 +98,17 @@ namespace Microsoft.MSIT.Ratings.PropertyProviders {
                     // reported as an unconfigured store with the LobSystemIdNotFound code; a
                     // property that exists but has no value rejects the account.
                     if (profile["PersonnelNumber"].Value == null) {
-                        throw new RatingServiceException("Invalid user account.  Log in using primary windows account.",
+                        throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount,
                             (int)RatingServiceException.ErrorType.ReservedKeyInUse);
                     }
                 }
                 catch (NullReferenceException) {
                     throw new RatingServiceException(
-                        "Profile Store is not configured.  Set up Profile Store or use a different property provider.",
+                        GlobalStrings.PropertyProvider_ProfileStoreNotConfigured,
                         (int)RatingServiceException.ErrorType.LobSystemIdNotFound);
                 }
                 if (profile["PersonnelNumber"].Value == null) {
-                    throw new RatingServiceException("Invalid user account.  Log in using primary windows account.",
+                    throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount,
                         (int)RatingServiceException.ErrorType.ReservedKeyInUse);
                 }
 
