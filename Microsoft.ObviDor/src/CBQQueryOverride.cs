@@ -169,13 +169,13 @@ namespace Microsoft.ObviDor
             _pageSize = _intParse(customPageSize);
             if (_pageSize > 0)
                 this.ProcessDataDelegate += _processData;
-            String tmp = this.Page.Request.QueryString[_getQueryString("pg")];
+            String pageNumber = this.Page.Request.QueryString[_getQueryString("pg")];
 
-            if (tmp == null)
+            if (pageNumber == null)
                 _pageNumber = 0;
             else
             {
-                _pageNumber = _intParse(tmp) - 1;
+                _pageNumber = _intParse(pageNumber) - 1;
                 if (_pageNumber < 0)
                     _pageNumber = 0;
             }
@@ -184,12 +184,12 @@ namespace Microsoft.ObviDor
 
         public override ToolPart[] GetToolParts()
         {
-            ToolPart[] partialParts = base.GetToolParts();
+            ToolPart[] baseToolParts = base.GetToolParts();
             ToolPart[] wpToolParts = new ToolPart[4];
             wpToolParts[0] = new CBQOverridePropertiesToolPart();
             wpToolParts[1] = new CBQOverrideToolPart();
-            wpToolParts[2] = partialParts[0];
-            wpToolParts[3] = partialParts[1];
+            wpToolParts[2] = baseToolParts[0];
+            wpToolParts[3] = baseToolParts[1];
             return wpToolParts;
         }
 
