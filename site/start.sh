@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds the seven parts and the host stand-in, starts the ratings store (PostgreSQL and the SQL Server
+# Builds the six parts and the host stand-in, starts the ratings store (PostgreSQL and the SQL Server
 # stand-in, see stubs/SqlServerStandIn/start-store.sh) and serves this site on
 # http://127.0.0.1:${RATINGS_PORT:-8080}/ with stubs/XspHost (Debian's xsp4 does not start under Mono
 # 6.8; see that file). With --background it returns once the site answers.
