@@ -114,11 +114,11 @@ namespace Microsoft.ObviDor
             // The builder page is addressed from the site's layouts path and gets the current UI
             // culture as a query string. For example, culture en-US gives
             // /_layouts/zoombldr.aspx?culture=en-US.
-            string strOpenFileLink = "/_layouts/zoombldr.aspx";
+            string strBuilderPageLink = "/_layouts/zoombldr.aspx";
             // The target id is this panel's ClientID joined by an underscore to the child's ID.
             // For example, ClientID "tp1" gives "tp1_Query_HIDDEN", and the button id becomes
             // "tp1_Query_HIDDEN_QueryOverride_Builder".
-            string strHiddenFileName = this.ClientID + "_" + retQry.ID;
+            string strTargetControlId = this.ClientID + "_" + retQry.ID;
 
             // A modal dialog feature string: 430 by 340 pixels, resizable, with no help button or
             // status bar. It is inserted into the script unencoded, so it must not contain quotes.
@@ -128,12 +128,12 @@ namespace Microsoft.ObviDor
             // submit the form, so clicking only runs the client script and never posts back. The
             // URL and target id are passed through EcmaScriptStringLiteralEncode before they go
             // into the script.
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"Editor...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"Editor...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
 
             tr.Cells.Add(tc);
@@ -186,19 +186,19 @@ namespace Microsoft.ObviDor
             txtViewFields.ID = "txt_viewFields";
             tc.Controls.Add(txtViewFields);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
             // For example, ClientID "tp1" gives the target "tp1_txt_viewFields". The builder
             // writes into this text box, while the author can also type in it directly.
-            strHiddenFileName = this.ClientID + "_" + txtViewFields.ID;
+            strTargetControlId = this.ClientID + "_" + txtViewFields.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -223,19 +223,19 @@ namespace Microsoft.ObviDor
             txtColumnRenames.ID = "txt_columnRenames";
             tc.Controls.Add(txtColumnRenames);
             
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
             // Target is this panel's ClientID plus "_txt_columnRenames"; the button id adds
             // "_QueryOverride_Builder".
-            strHiddenFileName = this.ClientID + "_" + txtColumnRenames.ID;
+            strTargetControlId = this.ClientID + "_" + txtColumnRenames.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -260,17 +260,17 @@ namespace Microsoft.ObviDor
             txtListsOverride.ID = "txt_listsOverride";
             tc.Controls.Add(txtListsOverride);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
-            strHiddenFileName = this.ClientID + "_" + txtListsOverride.ID;
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            strTargetControlId = this.ClientID + "_" + txtListsOverride.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -295,17 +295,17 @@ namespace Microsoft.ObviDor
             txtAddFilterFields.ID = "txt_addFilterFields";
             tc.Controls.Add(txtAddFilterFields);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
-            strHiddenFileName = this.ClientID + "_" + txtAddFilterFields.ID;
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            strTargetControlId = this.ClientID + "_" + txtAddFilterFields.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -330,17 +330,17 @@ namespace Microsoft.ObviDor
             txtAddGroupSortFields.ID = "txt_addGroupSortFields";
             tc.Controls.Add(txtAddGroupSortFields);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
-            strHiddenFileName = this.ClientID + "_" + txtAddGroupSortFields.ID;
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            strTargetControlId = this.ClientID + "_" + txtAddGroupSortFields.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -365,17 +365,17 @@ namespace Microsoft.ObviDor
             txtMainXslLink.ID = "txt_mainXslLink";
             tc.Controls.Add(txtMainXslLink);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
-            strHiddenFileName = this.ClientID + "_" + txtMainXslLink.ID;
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            strTargetControlId = this.ClientID + "_" + txtMainXslLink.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -400,17 +400,17 @@ namespace Microsoft.ObviDor
             txtItemXslLink.ID = "txt_itemXslLink";
             tc.Controls.Add(txtItemXslLink);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
-            strHiddenFileName = this.ClientID + "_" + txtItemXslLink.ID;
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            strTargetControlId = this.ClientID + "_" + txtItemXslLink.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -533,18 +533,18 @@ namespace Microsoft.ObviDor
             txtCustomQueryString.ID = "txt_queryString";
             tc.Controls.Add(txtCustomQueryString);
 
-            string strOpenFileLink = "/_layouts/zoombldr.aspx";
-            string strHiddenFileName = this.ClientID + "_" + txtCustomQueryString.ID;
+            string strBuilderPageLink = "/_layouts/zoombldr.aspx";
+            string strTargetControlId = this.ClientID + "_" + txtCustomQueryString.ID;
 
             // The same dialog features as the first panel: 430 by 340 pixels and resizable.
             string strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
@@ -570,18 +570,18 @@ namespace Microsoft.ObviDor
             txtPageSize.ID = "txt_pageSize";
             tc.Controls.Add(txtPageSize);
 
-            strOpenFileLink = "/_layouts/zoombldr.aspx";
+            strBuilderPageLink = "/_layouts/zoombldr.aspx";
             // For example, ClientID "tp2" gives the builder target "tp2_txt_pageSize".
-            strHiddenFileName = this.ClientID + "_" + txtPageSize.ID;
+            strTargetControlId = this.ClientID + "_" + txtPageSize.ID;
 
             strStyle = "dialogHeight:340px;dialogWidth:430px;help:no;status:no;resizable:yes";
 
-            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strHiddenFileName +
+            tc.Controls.Add(new LiteralControl("&nbsp;<input type=\"button\" value=\"...\" id=\"" + strTargetControlId +
                 "_QueryOverride_Builder\" title=\" Click to Use Builder \" onclick=\"javascript:" +
                 String.Format("MSOPGrid_doBuilder('{0}?culture={1}', {2}, '{3}')",
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strOpenFileLink),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strBuilderPageLink),
                 Thread.CurrentThread.CurrentUICulture,
-                SPHttpUtility.EcmaScriptStringLiteralEncode(strHiddenFileName),
+                SPHttpUtility.EcmaScriptStringLiteralEncode(strTargetControlId),
                 strStyle) + ";\" />"));
             tr.Cells.Add(tc);
             topTable.Rows.Add(tr);
