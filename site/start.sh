@@ -9,7 +9,7 @@ ROOT="$(cd "$SITE/.." && pwd)"
 PORT="${RATINGS_PORT:-8080}"
 dotnet build "$ROOT/Ratings.sln" -nologo -v q
 mkdir -p "$SITE/bin"
-for part in Microsoft.MSIT.Ratings.PropertyProviders Microsoft.ObviDor 003_MicrosoftMSITRatingsCore \
+for part in Microsoft.MSIT.Ratings.PropertyProviders Microsoft.ObviDor Microsoft.MSIT.RatingsCore \
     004_MicrosoftMSITRatings 005_MicrosoftMSITDownloadTracking 006_MicrosoftMSITRatingsModification stubs; do
     cp "$ROOT/$part"/bin/Debug/*.dll "$SITE/bin/"
 done
