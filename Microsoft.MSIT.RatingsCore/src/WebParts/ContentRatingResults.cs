@@ -198,7 +198,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             catch (Exception ex)
             {
                 Microsoft.MSIT.Ratings.Utility.Log(EventLogEntryType.Error, string.Format("Message: {0}  Stack trace: {1}", ex.Message, ex.StackTrace));
-                throw new SPException(string.Format("Error in {0}.", "XMLTransformer"), ex);
+                throw new SPException(string.Format(GlobalConstants.GenericCodeBehindError, "XMLTransformer"), ex);
             }
         }
         /// <summary>

@@ -62,7 +62,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                 case "post":
                     return ProcessPostRequest();
             }
-            throw new MethodNotAllowedException("This method is not allowed.", 2000);
+            throw new MethodNotAllowedException(GlobalConstants.MethodNotAllowedExceptionMsg, 2000);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
         /// <returns></returns>
         protected virtual string ProcessDeleteRequest()
         {
-            throw new MethodNotAllowedException("This method is not allowed.", 2000);
+            throw new MethodNotAllowedException(GlobalConstants.MethodNotAllowedExceptionMsg, 2000);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
         /// <returns></returns>
         protected virtual string ProcessPutRequest()
         {
-            throw new MethodNotAllowedException("This method is not allowed.", 2000);
+            throw new MethodNotAllowedException(GlobalConstants.MethodNotAllowedExceptionMsg, 2000);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
         /// <returns></returns>
         protected virtual string ProcessPostRequest()
         {
-            throw new MethodNotAllowedException("This method is not allowed.", 2000);
+            throw new MethodNotAllowedException(GlobalConstants.MethodNotAllowedExceptionMsg, 2000);
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
         /// <returns></returns>
         protected virtual string ProcessGetRequest()
         {
-            throw new MethodNotAllowedException("This method is not allowed.", 2000);
+            throw new MethodNotAllowedException(GlobalConstants.MethodNotAllowedExceptionMsg, 2000);
         }
     }
 }

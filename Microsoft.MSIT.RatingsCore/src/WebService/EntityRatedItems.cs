@@ -46,7 +46,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                         return GetObjects(extentionSplits);
                 default:
                     throw new MalformedServiceCallException(
-                        "Malformed service call.",
+                        GlobalConstants.BadAddressError,
                         3000);
 
             }
@@ -79,7 +79,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                     return PostItem(extentionSplits);
                 default:
                     throw new MalformedServiceCallException(
-                        "Malformed service call.",
+                        GlobalConstants.BadAddressError,
                         3000);
             }
             
@@ -137,7 +137,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                     if (string.Compare(rtg.Account.LobUserId, lobUserId, true, CultureInfo.InvariantCulture) != 0)
                     {
                         throw new RatingWebServiceException(
-                            "Only the creator of the rating can update it.",
+                            GlobalConstants.EntityRatedItem_RatingAccessError,
                             4001);
                     }
 
@@ -162,7 +162,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                         {
                             if (ex.Number == 50003)
                             {
-                                throw new RatingServiceException("Index violation in the database, probably a result of a user inserting a duplicate rating.", 1030);
+                                throw new RatingServiceException(GlobalConstants.IndexViolationError, 1030);
                             }
                             throw;
                         }
@@ -191,7 +191,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             int commentId = int.Parse(inputDocument.SelectSingleNode("/RatingComment/commentid").InnerText, CultureInfo.InvariantCulture);
             if (commentId > 0)
             {
-                throw new MethodNotAllowedException("Update is not allowed.  Add only.", 2000);
+                throw new MethodNotAllowedException(GlobalConstants.EntityRatedItem_UpdateNotAllowed, 2000);
             }
 
             using (Rating rtg = RatingContentSource.GetRating(_contentSourceId, ratingId))

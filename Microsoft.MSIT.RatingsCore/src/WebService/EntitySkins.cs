@@ -13,7 +13,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
 
         protected override string ProcessGetRequest()
         {
-            string skinPath = "/ContentRatingResourceFiles/Skins" + _extension;
+            string skinPath = GlobalConstants.SkinsPath + _extension;
 
             return GetRatingControlXml(skinPath);
         }
