@@ -17,7 +17,7 @@ namespace Microsoft.MSIT.RatingsCore
         {
             base.FeatureActivated(properties);
 
-            SPSite sPSite = properties.Feature.Parent as SPSite;
+            SPSite site = properties.Feature.Parent as SPSite;
             ConfigurationManager cm = new ConfigurationManager();
 
             //<RatingContentSource name="Store">
@@ -27,7 +27,7 @@ namespace Microsoft.MSIT.RatingsCore
             configProperties.Add(GlobalConstants.RatingsStoreConfigCacheTimeoutKey, GlobalConstants.RatingsStoreConfigCacheTimeoutValue);
             cm.SetConfiguration
                 (
-                    sPSite,
+                    site,
                     GlobalConstants.RatingsStoreConfigurationList,
                     GlobalConstants.RatingsStoreConfigurationName, 
                     configProperties
@@ -36,9 +36,9 @@ namespace Microsoft.MSIT.RatingsCore
             //<UserPropertyProvider name="User Property Provider">
             configProperties = new Dictionary<string, string>();
             configProperties.Add(GlobalConstants.UserPropertyProviderKey, GlobalConstants.UserPropertyProviderValue);
-            cm.SetConfiguration(sPSite, 
+            cm.SetConfiguration(site, 
                                 GlobalConstants.RatingsStoreConfigurationList, 
-                                GlobalConstants.UserProperyConfigName, 
+                                GlobalConstants.UserPropertyConfigName, 
                                 configProperties);
 
             AddRemoveHttpHandler(SPFarm.Local, false);

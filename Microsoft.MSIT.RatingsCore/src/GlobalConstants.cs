@@ -30,7 +30,7 @@ namespace Microsoft.MSIT.RatingsCore
         public const string UserPropertyProviderKey = "User Property Provider";
         public const string UserPropertyProviderValue = "Microsoft.MSIT.Ratings.PropertyProviders.UserInfoListPropertyProvider; Microsoft.MSIT.Ratings.PropertyProviders, Version=1.0.0.0, Culture=neutral, PublicKeyToken=039e36666027bfc6";
 
-        public const string UserProperyConfigName = "UserPropertyProvider";
+        public const string UserPropertyConfigName = "UserPropertyProvider";
 
         // Handler Errors
         public const string BadAddressError = "Malformed service call.";

@@ -22,8 +22,7 @@ namespace Microsoft.MSIT.RatingsCore
                     SPList list = SPContext.Current.List;
                     if (list != null)
                     {
-                        String scriptGuid = "<script>ctx = new ContextInfo();ctx.listName = '{" + list.ID.ToString() + "}';ctx.HttpPath = '" + list.ParentWeb.ServerRelativeUrl + "/_vti_bin';</script>";
-                        script = scriptGuid;
+                        script = "<script>ctx = new ContextInfo();ctx.listName = '{" + list.ID.ToString() + "}';ctx.HttpPath = '" + list.ParentWeb.ServerRelativeUrl + "/_vti_bin';</script>";
                     }
                 }
                 catch

@@ -40,11 +40,11 @@ namespace Microsoft.MSIT.RatingsCore
         /// <summary>
         /// Locates configurations defined for a list
         /// </summary>
-        public static string GetCurrentListConfiguration(SPList sPList)
+        public static string GetCurrentListConfiguration(SPList list)
         {
             Dictionary<string, string> listConfigData = _configurationManager.GetConfiguration(SPContext.Current.Site,
              GlobalConstants.RatingsStoreConfigurationList,
-             "{" + sPList.ParentWeb.ID + "}@{" + sPList.ID + "}");
+             "{" + list.ParentWeb.ID + "}@{" + list.ID + "}");
 
             if (listConfigData.Count == 0)
                 return null;
@@ -62,24 +62,24 @@ namespace Microsoft.MSIT.RatingsCore
         /// </summary>
         public static List<string> GetFileNames(string filesPath)
         {
-            SPWeb sPWeb = null;
+            SPWeb web = null;
             List<string> skinNames;
 
             try
             {
-                sPWeb = SPContext.Current.Site.OpenWeb(SPContext.Current.Site.RootWeb.ID);
-                SPFolder sPFolder = sPWeb.GetFolder(filesPath);
-                SPFileCollection sPFiles = sPFolder.Files;
-                skinNames = new List<string>(sPFiles.Count);
-                foreach (SPFile sPFile in sPFiles)
-                    skinNames.Add(sPFile.Name);
+                web = SPContext.Current.Site.OpenWeb(SPContext.Current.Site.RootWeb.ID);
+                SPFolder folder = web.GetFolder(filesPath);
+                SPFileCollection files = folder.Files;
+                skinNames = new List<string>(files.Count);
+                foreach (SPFile file in files)
+                    skinNames.Add(file.Name);
 
                 skinNames.Sort();
             }
             finally
             {
-                if (sPWeb != null && SPContext.Current != null && !sPWeb.Equals(SPContext.Current.Web))
-                    sPWeb.Dispose();
+                if (web != null && SPContext.Current != null && !web.Equals(SPContext.Current.Web))
+                    web.Dispose();
             }
 
             return skinNames;
@@ -90,13 +90,13 @@ namespace Microsoft.MSIT.RatingsCore
         /// </summary>
         public static string FetchListConfigurationName(Guid webId, Guid listGuid)
         {
-            SPList sPList = null;
-            using (SPWeb sPWeb = SPContext.Current.Site.OpenWeb(webId))
+            SPList list = null;
+            using (SPWeb web = SPContext.Current.Site.OpenWeb(webId))
             {
-                sPList = sPWeb.Lists[listGuid];
+                list = web.Lists[listGuid];
             }
 
-            return GetCurrentListConfiguration(sPList);
+            return GetCurrentListConfiguration(list);
         }
 
         /// <summary>
@@ -104,14 +104,14 @@ namespace Microsoft.MSIT.RatingsCore
         /// </summary>
         public static void EnableRatingsForList(SPList list, bool enableTotalRatings, bool enableAverageRating, string configurationName)
         {
-            SPSite sPSite = SPContext.Current.Site;
+            SPSite site = SPContext.Current.Site;
 
             Dictionary<string, string> configProperties = new Dictionary<string, string>();
             configProperties.Add(configurationName, list.DefaultViewUrl);
 
             _configurationManager.SetConfiguration
                 (
-                    sPSite,
+                    site,
                     GlobalConstants.RatingsStoreConfigurationList,
                     "{" + list.ParentWeb.ID + "}@{" + list.ID + "}",
                     ConfigurationUpdateMode.Merge,
@@ -120,33 +120,33 @@ namespace Microsoft.MSIT.RatingsCore
 
             if (!list.Fields.ContainsField("Rating"))
             {
-                SPWeb sPWeb = null;
+                SPWeb web = null;
                 try
                 {
-                    sPWeb = sPSite.OpenWeb(sPSite.RootWeb.ID);
+                    web = site.OpenWeb(site.RootWeb.ID);
 
-                    SPField ratingsField = sPWeb.Fields.GetFieldByInternalName("Rating");
+                    SPField ratingsField = web.Fields.GetFieldByInternalName("Rating");
                     list.Fields.Add(ratingsField);
 
-                    SPField averageRatingField = sPWeb.Fields.GetFieldByInternalName("AverageRating");
+                    SPField averageRatingField = web.Fields.GetFieldByInternalName("AverageRating");
                     list.Fields.Add(averageRatingField);
 
-                    SPField totalRatingsField = sPWeb.Fields.GetFieldByInternalName("TotalRatings");
+                    SPField totalRatingsField = web.Fields.GetFieldByInternalName("TotalRatings");
                     list.Fields.Add(totalRatingsField);
 
                     list.Update();
 
                     // Ensure values show up in default view if despite all other reason they do not show up or fail to be enabled.
-                    SPView sPView = list.DefaultView;
-                    sPView.ViewFields.Add(ratingsField);
-                    sPView.ViewFields.Add(averageRatingField);
-                    sPView.ViewFields.Add(totalRatingsField);
-                    sPView.Update();
+                    SPView view = list.DefaultView;
+                    view.ViewFields.Add(ratingsField);
+                    view.ViewFields.Add(averageRatingField);
+                    view.ViewFields.Add(totalRatingsField);
+                    view.Update();
                 }
                 finally
                 {
-                    if (sPWeb != null && SPContext.Current != null && !sPWeb.Equals(SPContext.Current.Web))
-                        sPWeb.Dispose();
+                    if (web != null && SPContext.Current != null && !web.Equals(SPContext.Current.Web))
+                        web.Dispose();
                 }
             }
         }
@@ -157,13 +157,13 @@ namespace Microsoft.MSIT.RatingsCore
         /// </summary>
         public static void DisableRatingsForList(SPList list, bool enableTotalRatings, bool enableAverageRating)
         {
-            SPSite sPSite = SPContext.Current.Site;
+            SPSite site = SPContext.Current.Site;
 
             Dictionary<string, string> configProperties = new Dictionary<string, string>();
 
             _configurationManager.SetConfiguration
                 (
-                    sPSite,
+                    site,
                     GlobalConstants.RatingsStoreConfigurationList,
                     "{" + list.ParentWeb.ID + "}@{" + list.ID + "}",
                     ConfigurationUpdateMode.Merge,

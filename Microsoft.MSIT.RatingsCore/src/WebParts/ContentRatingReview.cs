@@ -152,7 +152,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             catch (Exception exception)
             {
                 Utility.Log(EventLogEntryType.Error, String.Format("Message: {0}  Stack trace: {1}", exception.Message, exception.StackTrace));
-                throw new SPException(String.Format("Error in {0}.", "ContentRatingReview"), exception);
+                throw new SPException(String.Format(GlobalConstants.GenericCodeBehindError, "ContentRatingReview"), exception);
             }
             base.CreateChildControls();
         }
@@ -287,7 +287,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             catch (Exception exception)
             {
                 Utility.Log(EventLogEntryType.Error, String.Format("Message: {0}  Stack trace: {1}", exception.Message, exception.StackTrace));
-                throw new SPException(String.Format("Error in {0}.", "ContentRatingReview"), exception);
+                throw new SPException(String.Format(GlobalConstants.GenericCodeBehindError, "ContentRatingReview"), exception);
             }
         }
 
@@ -351,7 +351,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             catch (Exception exception)
             {
                 Utility.Log(EventLogEntryType.Error, String.Format("Message: {0}  Stack trace: {1}", exception.Message, exception.StackTrace));
-                throw new SPException(String.Format("Error in {0}.", "ContentRatingReview"), exception);
+                throw new SPException(String.Format(GlobalConstants.GenericCodeBehindError, "ContentRatingReview"), exception);
             }
         }
 
@@ -382,16 +382,16 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
                 // Changing either dropdown reruns LoadContentRatingReview in the browser with the
                 // live dropdown values. The query parameter names and item arguments stay fixed at
                 // the server-side values used when the page rendered.
-                _drpParentConfiguration.Attributes.Add("onchange", GeLoadContentRatingReviewJavaScriptFunction());
+                _drpParentConfiguration.Attributes.Add("onchange", GetLoadContentRatingReviewJavaScriptFunction());
                 if(!_contentRatingReviewWebPart._combineControls)
                 { 
-                    _drpSkinType.Attributes.Add("onchange", GeLoadContentRatingReviewJavaScriptFunction());
+                    _drpSkinType.Attributes.Add("onchange", GetLoadContentRatingReviewJavaScriptFunction());
                 }
             }
             catch (Exception exception)
             {
                 Utility.Log(EventLogEntryType.Error, String.Format("Message: {0}  Stack trace: {1}", exception.Message, exception.StackTrace));
-                throw new SPException(String.Format("Error in {0}.", "ContentRatingReview"), exception);
+                throw new SPException(String.Format(GlobalConstants.GenericCodeBehindError, "ContentRatingReview"), exception);
             }
         }
 
@@ -408,7 +408,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
             ConfigurationManager configurationManager = new ConfigurationManager();
             // One item is added per configuration name returned for the current site collection;
             // each item's text and value are the same name.
-            List<string> configurationNames = configurationManager.GetDistinctConfigurationNames(SPContext.Current.Site, "Content Rating Configuration Settings");
+            List<string> configurationNames = configurationManager.GetDistinctConfigurationNames(SPContext.Current.Site, GlobalConstants.RatingsConfigurationList);
             _drpParentConfiguration = new DropDownList();
             foreach (string name in configurationNames)
             {
@@ -465,7 +465,7 @@ namespace Microsoft.MSIT.RatingsCore.WebParts
         /// document.getElementById, while the item arguments and the closing parenthesis come from
         /// the web part's own helpers.
         /// </summary>
-        private string GeLoadContentRatingReviewJavaScriptFunction()
+        private string GetLoadContentRatingReviewJavaScriptFunction()
         {
             string javaScript = "LoadContentRatingReview(document.getElementById('" + _drpParentConfiguration.ClientID + "').value";
             if (_contentRatingReviewWebPart._combineControls)

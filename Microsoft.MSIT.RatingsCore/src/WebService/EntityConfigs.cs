@@ -72,24 +72,24 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             if (!webSite.ValidateFormDigest())
                 throw new UnauthorizedAccessException();
 
-            XmlDocument configurataion = new XmlDocument();
-            configurataion.XmlResolver = null;
-            configurataion.LoadXml(_xml);
+            XmlDocument configuration = new XmlDocument();
+            configuration.XmlResolver = null;
+            configuration.LoadXml(_xml);
             string configurationName = _extension.Replace("/?url=", "");
             SetRatingsConfigurationData(
                 configurationName,
-                bool.Parse(configurataion.SelectSingleNode("Config/EnableRerating").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/EnableUsefulness").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/RatingDisplayTotalRatings").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/RatingDisplayAverageRating").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/RatingDisplayMyRating").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/RatingDisplayPopupCommentControl").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/CommentDisplayTotalRatings").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/CommentDisplayAverageRating").InnerText),
-                bool.Parse(configurataion.SelectSingleNode("Config/CommentDisplayMyRating").InnerText),
-                configurataion.SelectSingleNode("Config/RaterSkin").InnerText,
-                configurataion.SelectSingleNode("Config/CommentSkin").InnerText,
-                configurataion.SelectSingleNode("Config/Namespace").InnerText        
+                bool.Parse(configuration.SelectSingleNode("Config/EnableRerating").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/EnableUsefulness").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/RatingDisplayTotalRatings").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/RatingDisplayAverageRating").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/RatingDisplayMyRating").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/RatingDisplayPopupCommentControl").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/CommentDisplayTotalRatings").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/CommentDisplayAverageRating").InnerText),
+                bool.Parse(configuration.SelectSingleNode("Config/CommentDisplayMyRating").InnerText),
+                configuration.SelectSingleNode("Config/RaterSkin").InnerText,
+                configuration.SelectSingleNode("Config/CommentSkin").InnerText,
+                configuration.SelectSingleNode("Config/Namespace").InnerText        
             );
             return _xml;
         }
@@ -101,21 +101,21 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             string xmlString = string.Empty;
             if (HttpContext.Current.Cache[configurationName] == null)
             {
-                StringBuilder _xml = new StringBuilder();
+                StringBuilder configXml = new StringBuilder();
 
                 Dictionary<string, string> ratingConfiguration = GetConfigData(configurationName);
-                _xml.Append("<Config>");
+                configXml.Append("<Config>");
 
                 foreach (string key in ratingConfiguration.Keys)
                 {
-                    _xml.AppendFormat("<{0}>{1}</{2}>", key, ratingConfiguration[key], key);
+                    configXml.AppendFormat("<{0}>{1}</{2}>", key, ratingConfiguration[key], key);
                 }
 
-                _xml.AppendFormat("<ratingSkinHtml><![CDATA[{0}]]></ratingSkinHtml>", RatingsFieldHelper.GetWebResponse("/ContentRatingResourceFiles/Skins/Raters/" + ratingConfiguration["RaterSkin"].ToString()));
-                _xml.AppendFormat("<commentSkinHtml><![CDATA[{0}]]></commentSkinHtml>", RatingsFieldHelper.GetWebResponse("/ContentRatingResourceFiles/Skins/Comments/" + ratingConfiguration["CommentSkin"].ToString()));
-                _xml.AppendFormat("<webId>{0}</webId></Config>", webId);
+                configXml.AppendFormat("<ratingSkinHtml><![CDATA[{0}]]></ratingSkinHtml>", RatingsFieldHelper.GetWebResponse(GlobalConstants.RaterSkinsPath + "/" + ratingConfiguration["RaterSkin"].ToString()));
+                configXml.AppendFormat("<commentSkinHtml><![CDATA[{0}]]></commentSkinHtml>", RatingsFieldHelper.GetWebResponse(GlobalConstants.CommentSkinsPath + "/" + ratingConfiguration["CommentSkin"].ToString()));
+                configXml.AppendFormat("<webId>{0}</webId></Config>", webId);
 
-                xmlString = _xml.ToString();
+                xmlString = configXml.ToString();
                 int cacheTimeoutMinutes = Utility.ConfigCacheTimeout;
 
                 if (cacheTimeoutMinutes > 0)
@@ -139,10 +139,10 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             ConfigurationManager configManager = new ConfigurationManager();
 
             SPSite mySite = SPContext.Current.Site;
-            Dictionary<string, string> myConfig = configManager.GetConfiguration(mySite, "Content Rating Configuration Settings", configurationName, false); 
+            Dictionary<string, string> myConfig = configManager.GetConfiguration(mySite, GlobalConstants.RatingsConfigurationList, configurationName, false); 
             if (myConfig.Count == 0)
             {
-                 myConfig = configManager.GetConfiguration(mySite, "Content Rating Configuration Settings", "@DefaultSettings$");
+                 myConfig = configManager.GetConfiguration(mySite, GlobalConstants.RatingsConfigurationList, GlobalConstants.RatingsDefaultConfigurationName);
                  myConfig.Add("isDefault", "True");
             }
             else
@@ -182,7 +182,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
             myConfig.Add("RaterSkin", raterSkin);
             myConfig.Add("CommentSkin", commentSkin);
             myConfig.Add("Namespace", ratingNamespace);
-            configManager.SetConfiguration(mySite, "Content Rating Configuration Settings", configurationName, ConfigurationUpdateMode.Overwrite, myConfig);
+            configManager.SetConfiguration(mySite, GlobalConstants.RatingsConfigurationList, configurationName, ConfigurationUpdateMode.Overwrite, myConfig);
         }
     }
 }

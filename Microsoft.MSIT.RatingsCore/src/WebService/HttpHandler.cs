@@ -10,19 +10,19 @@ namespace Microsoft.MSIT.RatingsCore.WebService
     {
         public void ProcessRequest(HttpContext context)
         {
-            Uri u = context.Request.Url;
+            Uri url = context.Request.Url;
 
-            var entityName = u.Segments[3].Replace("/", String.Empty).ToLower(CultureInfo.InvariantCulture);
+            var entityName = url.Segments[3].Replace("/", String.Empty).ToLower(CultureInfo.InvariantCulture);
             var entity = EntityFactory.GetEntity(entityName, context);
 
             context.Response.Clear();
             context.Response.ContentType = "text/xml";
             context.Response.Cache.SetCacheability(HttpCacheability.NoCache);
 
-            string s = String.Empty;
+            string responseText = String.Empty;
             try
             {
-                s = entity.Process();
+                responseText = entity.Process();
                 context.Response.StatusCode = 200;
             }
             catch (MalformedServiceCallException ex)
@@ -57,7 +57,7 @@ namespace Microsoft.MSIT.RatingsCore.WebService
                 SetErrorStatus(context, ex, 500);
             }
 
-            context.Response.Write(s);
+            context.Response.Write(responseText);
         }
 
         private static void SetErrorStatus(HttpContext context, Exception e, int status)
