@@ -29,7 +29,7 @@ if ! as_pg "$PGBIN/pg_ctl" -D "$DIR/data" status >/dev/null 2>&1; then
 fi
 PSQL="env PGOPTIONS=-cclient_min_messages=warning $PGBIN/psql -q -h 127.0.0.1 -p $PGPORT -U postgres -v ON_ERROR_STOP=1"
 $PSQL -d postgres -c "DROP DATABASE IF EXISTS ratingstore WITH (FORCE)" -c "CREATE DATABASE ratingstore"
-$PSQL -d ratingstore -f "$ROOT/004_MicrosoftMSITRatings/sql/RatingStore.sql" \
+$PSQL -d ratingstore -f "$ROOT/Microsoft.MSIT.Ratings/sql/RatingStore.sql" \
     -f "$ROOT/005_MicrosoftMSITDownloadTracking/sql/Downloads.sql" >/dev/null
 
 [ -f "$DIR/standin.pid" ] && kill "$(cat "$DIR/standin.pid")" 2>/dev/null || true
