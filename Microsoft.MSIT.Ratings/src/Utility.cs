@@ -80,7 +80,7 @@ namespace Microsoft.MSIT.Ratings
             catch (Exception e)
             {
                 Log(EventLogEntryType.Error, String.Format(CultureInfo.InvariantCulture,
-                    "Failed to load assembly name {0}.  Check spelling and that assembly is in GAC.  {1} {2}",
+                    GlobalStrings.Utility_AssemblyLoadFailure,
                     RatingStoreEnvironment.LobUserProviderAssemblyName, e.Message, e.StackTrace));
                 throw;
             }
@@ -131,7 +131,7 @@ namespace Microsoft.MSIT.Ratings
                 try
                 {
                     _ratingStoreEnvironment = Store.RatingStoreEnvironment.Instance;
-                    Log(EventLogEntryType.Information, "Rating environment successfully initialized.");
+                    Log(EventLogEntryType.Information, GlobalStrings.Utility_EnvInitSuccess);
                 }
                 catch (Exception ex)
                 {

@@ -185,7 +185,7 @@ namespace Microsoft.MSIT.Ratings.Business
                 // one.
                 if (_ratings == null)
                     throw (new RatingServiceException(
-                        "This item does not exist in the rating store.  Call Update(), and then access the ratings collection.", 1020));
+                        GlobalStrings.RatedItem_ItemNotExists, 1020));
                 // Rebuilds with the same shape the item was created with. For example, an item
                 // opened on page 2 with 10 rows per page gets page 2 with 10 rows again after a
                 // rating is saved.
@@ -302,7 +302,7 @@ namespace Microsoft.MSIT.Ratings.Business
                     throw (new RatingServiceException(
                         string.Format(
                         System.Globalization.CultureInfo.InvariantCulture,
-                        "This site does not have access to rate specified content source {0}.", 
+                        GlobalStrings.RatedItem_AccessDeniedToContentSource, 
                         _store.ContentSourceId), 
                         1010, sqlExc));
                 }
@@ -329,7 +329,7 @@ namespace Microsoft.MSIT.Ratings.Business
             _collectionChanged = false;
             DataTable table = _service.GetItem(_itemId);
             if (table.Rows.Count == 0)
-                throw (new RatingServiceException("This item does not exist in the rating store.", 1020));
+                throw (new RatingServiceException(GlobalStrings.RatedItem_RatingDoesNotExist, 1020));
             LoadItem(table);
         }
 

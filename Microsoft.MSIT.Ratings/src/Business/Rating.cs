@@ -515,7 +515,7 @@ namespace Microsoft.MSIT.Ratings.Business
             {
                 if (sqlExc.Number == 50003)
                 {
-                    throw (new RatingServiceException("This rating already exists.", 1030, sqlExc));
+                    throw (new RatingServiceException(GlobalStrings.Rating_RatingExists, 1030, sqlExc));
                 }
                 throw;
             }

@@ -117,19 +117,19 @@ namespace Microsoft.MSIT.Ratings.Store
                 if (ex.Number == 18487 || ex.Number == 18488)
                 {
                     Utility.Log(EventLogEntryType.FailureAudit, String.Format(CultureInfo.InvariantCulture,
-                        "Connection failure for '{0}'.", identity));
+                        GlobalStrings.DataService_UserConnectionFailure, identity));
                 }
                 else if (ex.Number == 53)  // Server unreachable
                 {
                     Utility.Log(EventLogEntryType.Error, String.Format(CultureInfo.InvariantCulture,
-                        "Unable to connect to Ratings Store.  Server unreachable."));
+                        GlobalStrings.DataService_ConnectionFailure));
                 }
                 else if (ex.Number != 50003)
                 {
                     // Error 50003 gets no log entry but is still rethrown. Every other number logs
                     // the procedure name, message and stack trace.
                     Utility.Log(EventLogEntryType.Error, String.Format(CultureInfo.InvariantCulture,
-                        "Sql error number: {0}.\nProcedure name: {1}\nError msg: {2}.\nStack trace: {3}",
+                        GlobalStrings.DataService_CustomSqlError,
                         ex.Number, procedure, ex.Message, ex.StackTrace));
                 }
                 throw;
@@ -208,14 +208,14 @@ namespace Microsoft.MSIT.Ratings.Store
                 if (ex.Number == 18487 || ex.Number == 18488)
                 {
                     Utility.Log(EventLogEntryType.FailureAudit, String.Format(CultureInfo.InvariantCulture,
-                        "Connection failure for '{0}'.", identity));
+                        GlobalStrings.DataService_UserConnectionFailure, identity));
                 }
                 else if (ex.Number != 50001)
                 {
                     // Here error 50001 is the one left unlogged, and unlike FillTable there is no
                     // separate branch for error 53.
                     Utility.Log(EventLogEntryType.Error, String.Format(CultureInfo.InvariantCulture,
-                        "Sql error number: {0}.\nProcedure name: {1}\nError msg: {2}.\nStack trace: {3}",
+                        GlobalStrings.DataService_CustomSqlError,
                         ex.Number, procedure, ex.Message, ex.StackTrace));
                 }
                 throw;

@@ -70,7 +70,7 @@ namespace Microsoft.MSIT.Ratings.Store
             {
                 // An empty result means the user was not found, so the caller gets a
                 // RatingServiceException with code 1000 instead of blank attributes.
-                throw new RatingServiceException("Invalid user account.  Log in using primary windows account.", 1000);
+                throw new RatingServiceException(GlobalStrings.PropertyProvider_InvalidLoginAccount, 1000);
             }
 
             // The table is disposed even when a column is missing from the result.

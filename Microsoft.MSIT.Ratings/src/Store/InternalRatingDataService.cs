@@ -73,7 +73,7 @@ namespace Microsoft.MSIT.Ratings.Store
                     {
                         // Thrown after the rating is already stored, so error 1060 reports a
                         // deferred list update, not a lost rating.
-                        throw new RatingServiceException("This item is currently being edited.  Your rating will be reflected when the item is checked in.", 1060);
+                        throw new RatingServiceException(GlobalStrings.InternalRatingDataService_ResourceCheckedOut, 1060);
                     }
 
                     ItemDataService itemDataService = new ItemDataService(Store);
@@ -93,7 +93,7 @@ namespace Microsoft.MSIT.Ratings.Store
             if (listItem == null)
             {
                 throw new ArgumentNullException("listItem", String.Format(CultureInfo.InvariantCulture, 
-                    "List item for this rating has been deleted from the SPList at {0}.", Store.ContentSourceId));
+                    GlobalStrings.InternalRatingDataService_Error, Store.ContentSourceId));
             }
 
 
