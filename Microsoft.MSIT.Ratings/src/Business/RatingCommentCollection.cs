@@ -142,7 +142,7 @@ namespace Microsoft.MSIT.Ratings.Business
 
             _ratingId = ratingId;
             _store = ratingStore;
-            _service = _store.RatingCommentCollecitionDataService;
+            _service = _store.RatingCommentCollectionDataService;
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Microsoft.MSIT.Ratings.Business
 
             _ratingId = ratingId;
             _store = ratingStore;
-            _service = _store.RatingCommentCollecitionDataService;
+            _service = _store.RatingCommentCollectionDataService;
 
             // A nonzero page number switches GetRatingComments to the paged query.
             _pageNumber = pageNumber;

@@ -58,7 +58,7 @@ namespace Microsoft.MSIT.Ratings.Store
             get { return new RatingDataService(this); }
         }
         
-        internal virtual RatingCommentCollectionDataService RatingCommentCollecitionDataService
+        internal virtual RatingCommentCollectionDataService RatingCommentCollectionDataService
         {
             get { return new RatingCommentCollectionDataService(this); }
         }

@@ -149,27 +149,27 @@ namespace Microsoft.MSIT.Ratings.Store
         /// <summary>
         /// Uses reflection to create a decorator object.
         /// </summary>
-        /// <param name="p">Provider descriptor.</param>
+        /// <param name="descriptor">Provider descriptor.</param>
         /// <returns>A <see cref="IDecorateAccount">IDecorateAccount</see> instance.</returns>
-        private static IDecorateAccount CreateProvider(string p)
+        private static IDecorateAccount CreateProvider(string descriptor)
         {
             // Break up provider string.
             // {class;assembly fullname}
             // {property_name|property_value}*
-            string[] fstring = p.Split(new char[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = descriptor.Split(new char[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
             // The descriptor is split on newlines with empty lines dropped. Its first line is
             // "class;assembly full name", and each later line is a property.
-            string[] creator = fstring[0].Split(new char[] { ';' });
+            string[] creator = lines[0].Split(new char[] { ';' });
             AssemblyName assemblyName = new AssemblyName(creator[1]);
             // Assembly.Load resolves the name through normal assembly binding, so an assembly with
             // that name must be loadable by the process.
-            Assembly assy = Assembly.Load(assemblyName);
+            Assembly assembly = Assembly.Load(assemblyName);
             // The class name is matched ignoring case, and the instance is created with no
             // constructor arguments. If the type is not found or does not implement
             // IDecorateAccount, provider is null.
-            IDecorateAccount provider = assy.CreateInstance(creator[0], true, BindingFlags.CreateInstance, null, null, null, null) as IDecorateAccount;
+            IDecorateAccount provider = assembly.CreateInstance(creator[0], true, BindingFlags.CreateInstance, null, null, null, null) as IDecorateAccount;
 
-            SetProviderProperties(provider, fstring);
+            SetProviderProperties(provider, lines);
 
             return provider;
         }

@@ -26,7 +26,7 @@ namespace Microsoft.MSIT.Ratings.Store
         }
 
         /// <summary>
-        /// Holds the singleton instance of the RatingSEnvironment.
+        /// Holds the singleton instance of the TestRSEnvironment.
         /// </summary>
         private static TestRSEnvironment _instance;
         /// <summary>
@@ -122,7 +122,7 @@ namespace Microsoft.MSIT.Ratings.Store
         #endregion
 
         /// <summary>
-        /// Holds a syncRoot used to lock the RatingSEnvironment Instance property.
+        /// Holds a syncRoot used to lock the TestRSEnvironment Instance property.
         /// </summary>
         private static object _syncRoot = new Object();           
     }
