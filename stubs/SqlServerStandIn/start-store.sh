@@ -30,7 +30,7 @@ fi
 PSQL="env PGOPTIONS=-cclient_min_messages=warning $PGBIN/psql -q -h 127.0.0.1 -p $PGPORT -U postgres -v ON_ERROR_STOP=1"
 $PSQL -d postgres -c "DROP DATABASE IF EXISTS ratingstore WITH (FORCE)" -c "CREATE DATABASE ratingstore"
 $PSQL -d ratingstore -f "$ROOT/Microsoft.MSIT.Ratings/sql/RatingStore.sql" \
-    -f "$ROOT/005_MicrosoftMSITDownloadTracking/sql/Downloads.sql" >/dev/null
+    -f "$ROOT/Microsoft.MSIT.DownloadTracking/sql/Downloads.sql" >/dev/null
 
 [ -f "$DIR/standin.pid" ] && kill "$(cat "$DIR/standin.pid")" 2>/dev/null || true
 dotnet build "$HERE/SqlServerStandIn.csproj" -nologo -v q -o "$DIR/standin" >"$DIR/standin-build.log"
