@@ -457,12 +457,12 @@ namespace Microsoft.MSIT.DownloadTracking
         {
             get
             {
-                bool temp = false;
+                bool inline = false;
                 if (!string.IsNullOrEmpty(Request.QueryString["Inline"]))
                 {
-                    bool.TryParse(HttpUtility.UrlDecode(Request.QueryString["Inline"]), out temp);
+                    bool.TryParse(HttpUtility.UrlDecode(Request.QueryString["Inline"]), out inline);
                 }
-                return temp;
+                return inline;
             }
         }
         protected string PageTitle

@@ -111,18 +111,18 @@ namespace Microsoft.MSIT.DownloadTracking {
             if (Xml == null) {
                 return;
             }
-            LfsFile t;
+            LfsFile file;
             // Walks only the path ExternalFilesMetadata, then Files, then its children, matching
             // element names case-insensitively; elements anywhere else are ignored.
-            foreach (XmlNode node2 in Xml.ChildNodes) {
-                if (string.Equals(node2.Name, "ExternalFilesMetadata", StringComparison.InvariantCultureIgnoreCase)) {
-                    foreach (XmlNode node3 in node2.ChildNodes) {
-                        if (string.Equals(node3.Name, "Files", StringComparison.InvariantCultureIgnoreCase)) {
+            foreach (XmlNode metadataNode in Xml.ChildNodes) {
+                if (string.Equals(metadataNode.Name, "ExternalFilesMetadata", StringComparison.InvariantCultureIgnoreCase)) {
+                    foreach (XmlNode metadataChildNode in metadataNode.ChildNodes) {
+                        if (string.Equals(metadataChildNode.Name, "Files", StringComparison.InvariantCultureIgnoreCase)) {
                             // Every child node of Files becomes an entry, even one not named
                             // ExternalFileInfo. Such an entry keeps default flags but still reads
                             // any matching child elements.
-                            foreach (XmlNode ExternalFileInfoNode in node3.ChildNodes) {
-                                t = new LfsFile();
+                            foreach (XmlNode ExternalFileInfoNode in metadataChildNode.ChildNodes) {
+                                file = new LfsFile();
 
                                 //parse ExternalFileInfo and its attributes
                                 if (string.Equals(ExternalFileInfoNode.Name, "ExternalFileInfo", StringComparison.InvariantCultureIgnoreCase)) {
@@ -133,11 +133,11 @@ namespace Microsoft.MSIT.DownloadTracking {
                                             // leaves the flag false; "TRUE" and "true" both parse
                                             // as true.
                                             bool.TryParse(attribute.Value, out b);
-                                            t.IsPrimary = b;
+                                            file.IsPrimary = b;
                                         } else if (string.Equals(attribute.Name, "IsInLocalFileStore", StringComparison.InvariantCultureIgnoreCase)) {
                                             var b = false;
                                             bool.TryParse(attribute.Value, out b);
-                                            t.IsInLocalFileStore = b;
+                                            file.IsInLocalFileStore = b;
                                         }
                                     }
                                 }
@@ -145,22 +145,22 @@ namespace Microsoft.MSIT.DownloadTracking {
                                 //Load the rest of the ExternalFileInfo fields
                                 foreach (XmlNode ExternalFileInfoSubNode in ExternalFileInfoNode.ChildNodes) {
                                     if (string.Equals(ExternalFileInfoSubNode.Name, "FileName", StringComparison.InvariantCultureIgnoreCase)) {
-                                        t.FileName = ExternalFileInfoSubNode.InnerText;
+                                        file.FileName = ExternalFileInfoSubNode.InnerText;
                                     } else if (string.Equals(ExternalFileInfoSubNode.Name, "ServerPath", StringComparison.InvariantCultureIgnoreCase)) {
-                                        t.ServerPath = ExternalFileInfoSubNode.InnerText;
+                                        file.ServerPath = ExternalFileInfoSubNode.InnerText;
                                     } else if (string.Equals(ExternalFileInfoSubNode.Name, "ClientPath", StringComparison.InvariantCultureIgnoreCase)) {
-                                        t.ClientPath = ExternalFileInfoSubNode.InnerText;
+                                        file.ClientPath = ExternalFileInfoSubNode.InnerText;
                                     } else if (string.Equals(ExternalFileInfoSubNode.Name, "ClientLink", StringComparison.InvariantCultureIgnoreCase)) {
-                                        t.ClientLink = ExternalFileInfoSubNode.InnerText;
+                                        file.ClientLink = ExternalFileInfoSubNode.InnerText;
                                     }
 
                                 }
-                                this.Add(t);
+                                this.Add(file);
                             }
 
-                        } else if (string.Equals(node3.Name, "UpdatePrimaryInformation", StringComparison.InvariantCultureIgnoreCase)) {
+                        } else if (string.Equals(metadataChildNode.Name, "UpdatePrimaryInformation", StringComparison.InvariantCultureIgnoreCase)) {
                             var b = false;
-                            bool.TryParse(node3.InnerText, out b);
+                            bool.TryParse(metadataChildNode.InnerText, out b);
                             this.UpdatePrimaryInformation = b;
                         }
                     }
