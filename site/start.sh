@@ -10,7 +10,7 @@ PORT="${RATINGS_PORT:-8080}"
 dotnet build "$ROOT/Ratings.sln" -nologo -v q
 mkdir -p "$SITE/bin"
 for part in Microsoft.MSIT.Ratings.PropertyProviders Microsoft.ObviDor Microsoft.MSIT.RatingsCore \
-    Microsoft.MSIT.Ratings Microsoft.MSIT.DownloadTracking 006_MicrosoftMSITRatingsModification stubs; do
+    Microsoft.MSIT.Ratings Microsoft.MSIT.DownloadTracking Microsoft.MSIT.RatingsModification stubs; do
     cp "$ROOT/$part"/bin/Debug/*.dll "$SITE/bin/"
 done
 mcs -nologo -r:System.Web -out:"$SITE/bin/XspHost.exe" "$ROOT/stubs/XspHost/XspHost.cs"
