@@ -27,13 +27,13 @@ namespace Microsoft.MSIT.RatingsModification
         #region Page Methods
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (Request.Form["hdnSearch"] != null && Request.Form["hdnSearch"].ToString() == "1")
+            if (Request.Form["hdnSearch"] != null && Request.Form["hdnSearch"] == "1")
             {
                 _needsRefresh = true;
                 //always reset the paging back to the first page when searching. 
                 dgReportData.CurrentPageIndex = 0;
             }
-            else if (Request.Form["hdnRatingRefresh"] != null && Request.Form["hdnRatingRefresh"].ToString() == "1")
+            else if (Request.Form["hdnRatingRefresh"] != null && Request.Form["hdnRatingRefresh"] == "1")
             {
                 // A refresh rebinds without resetting paging, so the grid stays on its current
                 // page.

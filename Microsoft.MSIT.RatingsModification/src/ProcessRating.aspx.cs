@@ -121,55 +121,55 @@ namespace Microsoft.MSIT.RatingsModification
 
                 if (results != null)
                 {
-                    object temp = results.Rows[0]["RatingId"];
-                    if (temp != null)
+                    object value = results.Rows[0]["RatingId"];
+                    if (value != null)
                     {
-                        lblRatingIdValue.Text = temp.ToString();
+                        lblRatingIdValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["NameSpace"];
-                    if (temp != null)
+                    value = results.Rows[0]["NameSpace"];
+                    if (value != null)
                     {
-                        lblNamespaceValue.Text = temp.ToString();
+                        lblNamespaceValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["DisplayName"];
-                    if (temp != null)
+                    value = results.Rows[0]["DisplayName"];
+                    if (value != null)
                     {
-                        lblUserNameValue.Text = temp.ToString();
+                        lblUserNameValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["JobRole"];
-                    if (temp != null)
+                    value = results.Rows[0]["JobRole"];
+                    if (value != null)
                     {
-                        lblUserJobRoleValue.Text = temp.ToString();
+                        lblUserJobRoleValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["Rating"];
-                    if (temp != null)
+                    value = results.Rows[0]["Rating"];
+                    if (value != null)
                     {
-                        lblRatingValue.Text = temp.ToString();
+                        lblRatingValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["ItemId"];
-                    if (temp != null)
+                    value = results.Rows[0]["ItemId"];
+                    if (value != null)
                     {
-                        lblItemIDValue.Text = temp.ToString();
+                        lblItemIDValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["Created"];
-                    if (temp != null)
+                    value = results.Rows[0]["Created"];
+                    if (value != null)
                     {
-                        lblCreatedDateValue.Text = temp.ToString();
+                        lblCreatedDateValue.Text = value.ToString();
                     }
 
-                    temp = results.Rows[0]["Comment"];
-                    if (temp != null)
+                    value = results.Rows[0]["Comment"];
+                    if (value != null)
                     {
                         // The comment goes into the editable text box rather than a label, so it
                         // becomes the value the submit handler saves back; it is stored encoded
                         // and shown as it was written, since saving encodes it again.
-                        txtRatingCommentValue.Text = System.Web.HttpUtility.HtmlDecode(temp.ToString());
+                        txtRatingCommentValue.Text = System.Web.HttpUtility.HtmlDecode(value.ToString());
                     }
                 }
             }
